@@ -1,0 +1,9 @@
+namespace FendaLin.Basic
+{
+	/// <summary>
+	/// Public type with no members.
+	/// </summary>
+	public class DisposableProxy
+	{
+	}
+}

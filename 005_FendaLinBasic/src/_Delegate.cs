@@ -1,0 +1,10 @@
+namespace FendaLin.Basic
+{
+  // private classes
+  internal class _Delegate
+  {
+    public _Delegate()
+    {
+    }
+  }
+}
