@@ -10,7 +10,7 @@ namespace FendaLin.Basic.VBNET
     /// and helper functions exposed by the Visual Basic .NET runtime library.
     /// </summary>
     [StandardModule()]
-    public sealed class Utility
+    public static class Utility
     {
         private static NullableNothing NullableNothing_ = new NullableNothing();
         /// <summary>
@@ -18,7 +18,7 @@ namespace FendaLin.Basic.VBNET
         /// negate work on a number; values at or above zero are returned unchanged, anything below
         /// zero is negated.
         /// </summary>
-        public static object Abs_(object obj)
+        public static object Abs_(this object obj)
         {
             obj = ConvertEnumToInt_(obj);
             if (!Microsoft.VisualBasic.CompilerServices.Operators.ConditionalCompareObjectGreaterEqual(obj, 0, false))
@@ -27,7 +27,7 @@ namespace FendaLin.Basic.VBNET
                 return obj;
         }
 
-        public static object Asc_(object obj)
+        public static object Asc_(this object obj)
         {
             var targetType = typeof(Strings);
             var targetMemberName = "Asc";
@@ -47,7 +47,7 @@ namespace FendaLin.Basic.VBNET
             return result;
         }
 
-        public static object AscW_(object obj)
+        public static object AscW_(this object obj)
         {
             var targetType = typeof(Strings);
             var targetMemberName = "AscW";
@@ -64,57 +64,57 @@ namespace FendaLin.Basic.VBNET
             return result;
         }
 
-        public static object Atan_(object obj)
+        public static object Atan_(this object obj)
         {
             return Math.Atan(Conversions.ToDouble(obj));
         }
 
-        public static bool CBool_(object obj)
+        public static bool CBool_(this object obj)
         {
             return Conversions.ToBoolean(obj);
         }
 
-        public static byte CByte_(object obj)
+        public static byte CByte_(this object obj)
         {
             return Conversions.ToByte(obj);
         }
 
-        public static char CChar_(object obj)
+        public static char CChar_(this object obj)
         {
             return Conversions.ToChar(obj);
         }
 
-        public static DateTime CDate_(object obj)
+        public static DateTime CDate_(this object obj)
         {
             return Conversions.ToDate(obj);
         }
 
-        public static double CDbl_(object obj)
+        public static double CDbl_(this object obj)
         {
             return Conversions.ToDouble(obj);
         }
 
-        public static decimal CDec_(object obj)
+        public static decimal CDec_(this object obj)
         {
             return Conversions.ToDecimal(obj);
         }
 
-        public static object Chr_(object obj)
+        public static object Chr_(this object obj)
         {
             return Strings.Chr(Conversions.ToInteger(obj));
         }
 
-        public static object ChrW_(object obj)
+        public static object ChrW_(this object obj)
         {
             return Strings.ChrW(Conversions.ToInteger(obj));
         }
 
-        public static int CInt_(object obj)
+        public static int CInt_(this object obj)
         {
             return Conversions.ToInteger(obj);
         }
 
-        public static long CLng_(object obj)
+        public static long CLng_(this object obj)
         {
             return Conversions.ToLong(obj);
         }
@@ -124,7 +124,7 @@ namespace FendaLin.Basic.VBNET
         /// member with value 2 becomes the Int32 value 2. Null and non-enum values pass through
         /// unchanged.
         /// </summary>
-        public static object ConvertEnumToInt_(object obj)
+        public static object ConvertEnumToInt_(this object obj)
         {
             if ((obj != null) && obj.GetType().IsEnum)
             {
@@ -134,27 +134,27 @@ namespace FendaLin.Basic.VBNET
                 return obj;
         }
 
-        public static object Cos_(object obj)
+        public static object Cos_(this object obj)
         {
             return Math.Cos(Conversions.ToDouble(obj));
         }
 
-        public static sbyte CSByte_(object obj)
+        public static sbyte CSByte_(this object obj)
         {
             return Conversions.ToSByte(obj);
         }
 
-        public static short CShort_(object obj)
+        public static short CShort_(this object obj)
         {
             return Conversions.ToShort(obj);
         }
 
-        public static float CSng_(object obj)
+        public static float CSng_(this object obj)
         {
             return Conversions.ToSingle(obj);
         }
 
-        public static string CStr_(object obj)
+        public static string CStr_(this object obj)
         {
             return Conversions.ToString(obj);
         }
@@ -164,22 +164,22 @@ namespace FendaLin.Basic.VBNET
             return Conversion.CTypeDynamic(obj, type);
         }
 
-        public static uint CUInt_(object obj)
+        public static uint CUInt_(this object obj)
         {
             return Conversions.ToUInteger(obj);
         }
 
-        public static ulong CULng_(object obj)
+        public static ulong CULng_(this object obj)
         {
             return Conversions.ToULong(obj);
         }
 
-        public static ushort CUShort_(object obj)
+        public static ushort CUShort_(this object obj)
         {
             return Conversions.ToUShort(obj);
         }
 
-        public static object Exp_(object obj)
+        public static object Exp_(this object obj)
         {
             return Math.Exp(Conversions.ToDouble(obj));
         }
@@ -209,53 +209,53 @@ namespace FendaLin.Basic.VBNET
             return ret;
         }
 
-        public static object Fix_(object obj)
+        public static object Fix_(this object obj)
         {
             // Enums are reduced first so Fix sees a plain number.
             return Conversion.Fix(ConvertEnumToInt_(obj));
         }
 
-        public static object Hex_(object obj)
+        public static object Hex_(this object obj)
         {
             return Conversion.Hex(obj);
         }
 
-        public static object Int_(object obj)
+        public static object Int_(this object obj)
         {
             return Conversion.Int(ConvertEnumToInt_(obj));
         }
 
-        public static bool IsArray_(object obj)
+        public static bool IsArray_(this object obj)
         {
             return Information.IsArray(obj);
         }
 
-        public static bool IsDate_(object obj)
+        public static bool IsDate_(this object obj)
         {
             return Information.IsDate(obj);
         }
 
-        public static bool IsDBNull_(object obj)
+        public static bool IsDBNull_(this object obj)
         {
             return Information.IsDBNull(obj);
         }
 
-        public static bool IsError_(object obj)
+        public static bool IsError_(this object obj)
         {
             return Information.IsError(obj);
         }
 
-        public static bool IsNothing_(object obj)
+        public static bool IsNothing_(this object obj)
         {
             return Information.IsNothing(obj);
         }
 
-        public static bool IsNumeric_(object obj)
+        public static bool IsNumeric_(this object obj)
         {
             return Microsoft.VisualBasic.CompilerServices.Versioned.IsNumeric(obj);
         }
 
-        public static bool IsReference_(object obj)
+        public static bool IsReference_(this object obj)
         {
             return Information.IsReference(obj);
         }
@@ -265,7 +265,7 @@ namespace FendaLin.Basic.VBNET
             return Information.LBound(a, rank);
         }
 
-        public static object LCase_(object obj)
+        public static object LCase_(this object obj)
         {
             var targetType = typeof(Strings);
             var targetMemberName = "LCase";
@@ -282,22 +282,22 @@ namespace FendaLin.Basic.VBNET
             return result;
         }
 
-        public static object Len_(object obj)
+        public static object Len_(this object obj)
         {
             return Strings.Len(obj);
         }
 
-        public static object Log_(object obj)
+        public static object Log_(this object obj)
         {
             return Math.Log(Conversions.ToDouble(obj));
         }
 
-        public static object LTrim_(object obj)
+        public static object LTrim_(this object obj)
         {
             return Strings.LTrim(Conversions.ToString(obj));
         }
 
-        public static object Neg_(object obj)
+        public static object Neg_(this object obj)
         {
             return Operators.NegateObject(obj);
         }
@@ -306,7 +306,7 @@ namespace FendaLin.Basic.VBNET
         /// The unassigned-nullable marker is passed through unchanged instead of being handed to
         /// NotObject.
         /// </summary>
-        public static object Not_(object obj)
+        public static object Not_(this object obj)
         {
             if (obj == NullableNothing_)
                 return NullableNothing_;
@@ -314,22 +314,22 @@ namespace FendaLin.Basic.VBNET
                 return Operators.NotObject(obj);
         }
 
-        public static object Oct_(object obj)
+        public static object Oct_(this object obj)
         {
             return Conversion.Oct(obj);
         }
 
-        public static object Pos_(object obj)
+        public static object Pos_(this object obj)
         {
             return Operators.PlusObject(obj);
         }
 
-        public static object RTrim_(object obj)
+        public static object RTrim_(this object obj)
         {
             return Strings.RTrim(Conversions.ToString(obj));
         }
 
-        public static int Sgn_(object obj)
+        public static int Sgn_(this object obj)
         {
             // Both checks use late-bound comparison against 0, so numeric strings and other
             // convertible values are compared by their numeric value; anything that is neither
@@ -342,47 +342,47 @@ namespace FendaLin.Basic.VBNET
                 return 0;
         }
 
-        public static object Sin_(object obj)
+        public static object Sin_(this object obj)
         {
             return Math.Sin(Conversions.ToDouble(obj));
         }
 
-        public static object Space_(object obj)
+        public static object Space_(this object obj)
         {
             return Strings.Space(Conversions.ToInteger(obj));
         }
 
-        public static object Sqrt_(object obj)
+        public static object Sqrt_(this object obj)
         {
             return (Math.Sqrt(Conversions.ToDouble(obj)));
         }
 
-        public static object Str_(object obj)
+        public static object Str_(this object obj)
         {
             return (Conversion.Str(obj));
         }
 
-        public static object StrReverse_(object obj)
+        public static object StrReverse_(this object obj)
         {
             return Strings.StrReverse(Conversions.ToString(obj));
         }
 
-        public static object SystemTypeName_(object obj)
+        public static object SystemTypeName_(this object obj)
         {
             return Microsoft.VisualBasic.CompilerServices.Versioned.SystemTypeName(Conversions.ToString(obj));
         }
 
-        public static object Tan_(object obj)
+        public static object Tan_(this object obj)
         {
             return Math.Tan(Conversions.ToDouble(obj));
         }
 
-        public static object Trim_(object obj)
+        public static object Trim_(this object obj)
         {
             return Strings.Trim(Conversions.ToString(obj));
         }
 
-        public static object TypeName_(object obj)
+        public static object TypeName_(this object obj)
         {
             // The marker counts as null here, so its type name is reported the same way as for
             // Nothing.
@@ -397,7 +397,7 @@ namespace FendaLin.Basic.VBNET
             return Information.UBound(a, rank);
         }
 
-        public static object UCase_(object obj)
+        public static object UCase_(this object obj)
         {
             var targetType = typeof(Strings);
             var targetMemberName = "UCase";
@@ -414,17 +414,17 @@ namespace FendaLin.Basic.VBNET
             return result;
         }
 
-        public static double Val_(object obj)
+        public static double Val_(this object obj)
         {
             return Conversion.Val(obj);
         }
 
-        public static object VarType_(object obj)
+        public static object VarType_(this object obj)
         {
             return Information.VarType(obj);
         }
 
-        public static object VBTypeName_(object obj)
+        public static object VBTypeName_(this object obj)
         {
             return Microsoft.VisualBasic.CompilerServices.Versioned.VbTypeName(Conversions.ToString(obj));
         }
@@ -441,82 +441,82 @@ namespace FendaLin.Basic.VBNET
             }
         }
 
-        public static object Pow_(object obj1, object obj2)
+        public static object Pow_(this object obj1, object obj2)
         {
             return Operators.ExponentObject(obj1, obj2);
         }
 
-        public static object Mul_(object obj1, object obj2)
+        public static object Mul_(this object obj1, object obj2)
         {
             return Operators.MultiplyObject(obj1, obj2);
         }
 
-        public static object Div_(object obj1, object obj2)
+        public static object Div_(this object obj1, object obj2)
         {
             return Operators.DivideObject(obj1, obj2);
         }
 
-        public static object IDv_(object obj1, object obj2)
+        public static object IDv_(this object obj1, object obj2)
         {
             return Operators.IntDivideObject(obj1, obj2);
         }
 
-        public static object Mod_(object obj1, object obj2)
+        public static object Mod_(this object obj1, object obj2)
         {
             return Operators.ModObject(obj1, obj2);
         }
 
-        public static object Add_(object obj1, object obj2)
+        public static object Add_(this object obj1, object obj2)
         {
             return Operators.AddObject(obj1, obj2);
         }
 
-        public static object Sub_(object obj1, object obj2)
+        public static object Sub_(this object obj1, object obj2)
         {
             return Operators.SubtractObject(obj1, obj2);
         }
 
-        public static object Shl_(object obj1, object obj2)
+        public static object Shl_(this object obj1, object obj2)
         {
             return Operators.LeftShiftObject(obj1, obj2);
         }
 
-        public static object Shr_(object obj1, object obj2)
+        public static object Shr_(this object obj1, object obj2)
         {
             return Operators.RightShiftObject(obj1, obj2);
         }
 
-        public static bool LT_(object obj1, object obj2)
+        public static bool LT_(this object obj1, object obj2)
         {
             return Operators.ConditionalCompareObjectLess(obj1, obj2, false);
         }
 
-        public static bool LE_(object obj1, object obj2)
+        public static bool LE_(this object obj1, object obj2)
         {
             return Operators.ConditionalCompareObjectLessEqual(obj1, obj2, false);
         }
 
-        public static bool GT_(object obj1, object obj2)
+        public static bool GT_(this object obj1, object obj2)
         {
             return Operators.ConditionalCompareObjectGreater(obj1, obj2, false);
         }
 
-        public static bool GE_(object obj1, object obj2)
+        public static bool GE_(this object obj1, object obj2)
         {
             return Operators.ConditionalCompareObjectGreaterEqual(obj1, obj2, false);
         }
 
-        public static bool EQ_(object obj1, object obj2)
+        public static bool EQ_(this object obj1, object obj2)
         {
             return Operators.ConditionalCompareObjectEqual(obj1, obj2, false);
         }
 
-        public static bool NE_(object obj1, object obj2)
+        public static bool NE_(this object obj1, object obj2)
         {
             return Operators.ConditionalCompareObjectNotEqual(obj1, obj2, false);
         }
 
-        public static object And_(object obj1, object obj2)
+        public static object And_(this object obj1, object obj2)
         {
             return Operators.AndObject(obj1, obj2);
         }
@@ -525,12 +525,12 @@ namespace FendaLin.Basic.VBNET
         /// Both operands are always converted, because they are already evaluated when passed in.
         /// Only the &amp;&amp; itself short-circuits.
         /// </summary>
-        public static bool AndAlso_(object obj1, object obj2)
+        public static bool AndAlso_(this object obj1, object obj2)
         {
             return Conversions.ToBoolean(Conversions.ToBoolean(obj1) && Conversions.ToBoolean(obj2));
         }
 
-        public static object Or_(object obj1, object obj2)
+        public static object Or_(this object obj1, object obj2)
         {
             return Operators.OrObject(obj1, obj2);
         }
@@ -538,12 +538,12 @@ namespace FendaLin.Basic.VBNET
         /// <summary>
         /// Both operands are always converted before the || is applied, just as in AndAlso_.
         /// </summary>
-        public static bool OrElse_(object obj1, object obj2)
+        public static bool OrElse_(this object obj1, object obj2)
         {
             return Conversions.ToBoolean(Conversions.ToBoolean(obj1) || Conversions.ToBoolean(obj2));
         }
 
-        public static object Xor_(object obj1, object obj2)
+        public static object Xor_(this object obj1, object obj2)
         {
             return Operators.XorObject(obj1, obj2);
         }
@@ -551,12 +551,17 @@ namespace FendaLin.Basic.VBNET
         /// <summary>
         /// ct is cast directly to CallType, so it must hold one of that enum's values.
         /// </summary>
-        public static object CallByName_(object obj, string procname, int ct, params object[] args)
+        public static object CallByName_(this object obj, string procname, int ct, params object[] args)
         {
             return Microsoft.VisualBasic.CompilerServices.Versioned.CallByName(obj, procname, (Microsoft.VisualBasic.CallType)ct, args);
         }
 
-        public static object Cat_(object obj1, object obj2)
+        public static object CallByName_(this object obj, string procname, CallType ct, params object[] args)
+        {
+            return CallByName_(obj, procname, (int)ct, args);
+        }
+
+        public static object Cat_(this object obj1, object obj2)
         {
             return Operators.ConcatenateObject(obj1, obj2);
         }
@@ -570,7 +575,7 @@ namespace FendaLin.Basic.VBNET
         /// An array with Length zero is treated as Nothing, so two empty arrays compare as the
         /// same. In every other case the result is reference equality.
         /// </summary>
-        public static bool Is_(object obj1, object obj2)
+        public static bool Is_(this object obj1, object obj2)
         {
             if (obj1 is System.Array)
             {
@@ -593,7 +598,7 @@ namespace FendaLin.Basic.VBNET
         /// This is the exact negation of Is_, including the rule that an empty array counts as
         /// Nothing.
         /// </summary>
-        public static bool IsNot_(object obj1, object obj2)
+        public static bool IsNot_(this object obj1, object obj2)
         {
             if (obj1 is System.Array)
             {
@@ -612,7 +617,7 @@ namespace FendaLin.Basic.VBNET
             return !(obj1 == obj2);
         }
 
-        public static bool Like_(object obj1, object obj2)
+        public static bool Like_(this object obj1, object obj2)
         {
             return Conversions.ToBoolean(Microsoft.VisualBasic.CompilerServices.LikeOperator.LikeObject(obj1, obj2, Microsoft.VisualBasic.CompareMethod.Binary));
         }

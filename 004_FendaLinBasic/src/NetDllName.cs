@@ -3,11 +3,14 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
+#if NETFRAMEWORK
 using System.CodeDom;
 using System.CodeDom.Compiler;
+#endif
 using System.Runtime.InteropServices.ComTypes;
 using System.Runtime.InteropServices;
 using System.Text;
+using System.Runtime.Loader;
 using System.Security.Cryptography;
 
 namespace FendaLin.Basic
@@ -21,6 +24,9 @@ namespace FendaLin.Basic
         private readonly int codeid_;
         private readonly string references_;
         private object[] extensions_;
+
+        // The compiled image and its symbols, kept instead of files when memory only
+        private byte[] image_, symbols_;
 
         // MD5 hash used in the DLL name when calculated
         private readonly string hash_;
@@ -208,28 +214,23 @@ namespace FendaLin.Basic
         public bool Debug() { return debug_; }
         public int CodeId() { return codeid_; }
 
-        public string Compile(string[] Sources, string[] FileNames, string[] Namespaces)
+        /// <summary>
+        /// Sorts the project's references into assembly references and, per module, the host's
+        /// extension objects, which the compiled project reads by index from extensions_.
+        /// </summary>
+        internal void GatherExtensions(string[] FileNames, SortedSet<string> additional_references)
         {
-            // Clean up DLLs
-            DllCleanup();
-
             int filecount = FileNames.Length;
-            string fendalinbasicaux = ReadFendaLinBasicAuxSource(filecount);
+            all_extensions_.Clear();
 
             // One dictionary per module plus a final slot at index filecount, which holds the
             // project-wide extensions (references with an empty macro name).
             for (int i = 0; i <= filecount; i++)
                 all_extensions_.Add(new Dictionary<string, Extension>(StringComparer.InvariantCultureIgnoreCase));
 
-            // References may contain some additional dependencies
-            SortedSet<string> additional_references = new SortedSet<string>(StringComparer.InvariantCultureIgnoreCase);
-
             var com = factory_.GetComCallback();
 
             List<object> all_extensions_ordered = new List<object>();
-
-            var template = GetTemplate(fendalinbasicaux, "ModuleInfoLookup");
-            string ModuleInfoLookup3 = "";
 
             foreach (var reference_ in references_.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries))
             {
@@ -282,6 +283,23 @@ namespace FendaLin.Basic
             }
 
             extensions_ = all_extensions_ordered.ToArray();
+        }
+
+        public string Compile(string[] Sources, string[] FileNames, string[] Namespaces)
+        {
+            // Clean up DLLs
+            DllCleanup();
+
+            int filecount = FileNames.Length;
+            string fendalinbasicaux = ReadFendaLinBasicAuxSource(filecount);
+
+            // References may contain some additional dependencies
+            SortedSet<string> additional_references = new SortedSet<string>(StringComparer.InvariantCultureIgnoreCase);
+
+            GatherExtensions(FileNames, additional_references);
+
+            var template = GetTemplate(fendalinbasicaux, "ModuleInfoLookup");
+            string ModuleInfoLookup3 = "";
 
             for (int macro_ndx = 0; macro_ndx < filecount; macro_ndx++)
             {
@@ -342,6 +360,7 @@ namespace FendaLin.Basic
 
             var PathDll = GetDllPath();
 
+#if NETFRAMEWORK
             // Setup a reasonably minimal set of parameters.
             var codeProvider = CodeDomProvider.CreateProvider("VisualBasic");
             var Params = new CompilerParameters();
@@ -396,6 +415,40 @@ namespace FendaLin.Basic
 
                 errinfo = new object[] { file, bas, line, col, iErn, error_.ErrorText, err };
             }
+#else
+            // System.Runtime forwards its types to the core library, which the compiler must be
+            // given as well.
+            additional_references.Add(typeof(object).Assembly.Location);
+
+            // Each tree is named "<macro>.<index>.vb", the form TranslateFileNameToIndex reads.
+            var treenames = new string[filecount];
+            for (int i = 0; i < filecount; i++)
+                treenames[i] = FileNames[i] + "." + i + ".vb";
+
+            using (var msDLL = new MemoryStream())
+            using (var msPDB = new MemoryStream())
+            {
+                // The root namespace is the library name, "Z" followed by the assembly's name, as
+                // TranslateLocation builds it.
+                errinfo = VisualBasicCompiler.CompileStreams(libname_.Substring(1), libname_, macrodir_, PathDll,
+                    additional_references, treenames, Sources, msDLL, msPDB);
+                if (errinfo == null && memoryonly_)
+                {
+                    image_ = msDLL.ToArray();
+                    symbols_ = msPDB.ToArray();
+                }
+                else if (errinfo == null)
+                {
+                    CopyToFile(msDLL, PathDll);
+                    CopyToFile(msPDB, Path.ChangeExtension(PathDll, "pdb"));
+                }
+                else
+                {
+                    int file = (int)errinfo[0];
+                    errinfo[1] = file >= 0 && file < filecount ? FileNames[file] : "__Auxilary__";
+                }
+            }
+#endif
 
             if (errinfo != null)
             {
@@ -502,7 +555,7 @@ namespace FendaLin.Basic
             // Access times are refreshed on use, and cleanup deletes files not accessed for six
             // hours.
             var expiry = DateTime.UtcNow - new TimeSpan(5, 0, 0);
-            if (File.Exists(path) && File.GetLastAccessTimeUtc(path) < expiry)
+            if (File.Exists(path) && File.GetLastAccessTimeUtc(path) > expiry)
             { 
                 try { exists = true; File.SetLastAccessTimeUtc(path, DateTime.UtcNow); }
                 catch { }
@@ -590,7 +643,7 @@ namespace FendaLin.Basic
             // The callback is handed over through AppDomain data because it cannot be passed as an
             // argument, and it is cleared again right after the call.
             AppDomain.CurrentDomain.SetData("FendaLin.Basic.__zCallback", callback);
-            CallDll(assemb, libname_, "__zInitialize", new object[] { comcallback });
+            CallDll(assemb, libname_, "__zInitialize", new object[] { new _Debug(comcallback) });
             AppDomain.CurrentDomain.SetData("FendaLin.Basic.__zCallback", null);
 
             factory_.Extensions = oldextensions;
@@ -629,6 +682,30 @@ namespace FendaLin.Basic
             return new _MappedLocation(modinfo.MacroName, line, line - mergedline, col);
         }
 
+        /// <summary>
+        /// Loads the compiled project into a collectable context of its own and initializes it
+        /// with the extension objects of its modules.
+        /// </summary>
+        internal Assembly Load(string[] FileNames)
+        {
+            if (extensions_ == null)
+                GatherExtensions(FileNames, new SortedSet<string>());
+
+            var context = new _ReferenceAssemblyLoadContext();
+            var assemb = memoryonly_
+                ? context.LoadFromStream(new MemoryStream(image_), new MemoryStream(symbols_))
+                : context.LoadFromAssemblyPath(GetDllPath());
+            InitializeDll(assemb, new _Callback(factory_), factory_.GetComCallback());
+            return assemb;
+        }
+
+        internal void Unload(Assembly assemb)
+        {
+            TerminateDll(assemb);
+            AssemblyLoadContext.GetLoadContext(assemb).Unload();
+        }
+
+#if NETFRAMEWORK
         // Returns path to existing or newly created PIA
         internal static string COMInteropPath(ITypeLib typelib, string name)
         {
@@ -670,6 +747,8 @@ namespace FendaLin.Basic
                 return null;
             }
         }
+
+#endif
 
         private static string GetTemplate(string s, string tag)
         {

@@ -6,7 +6,7 @@ using System.Reflection;
 using System.Dynamic;
 using System.Linq.Expressions;
 using System.Threading.Tasks;
-using System.Windows.Controls;
+using Microsoft.VisualBasic;
 using System.Data;
 using System.Runtime.InteropServices;
 using FendaLin.Basic.VBNET;

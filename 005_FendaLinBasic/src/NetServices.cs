@@ -142,6 +142,240 @@ namespace FendaLin.Basic
         int GetGenericArgumentTypeCount();
     }
 
+    [ComImport]
+    [Guid("B20ABCF5-3858-1110-8F7F-0000861EF01D")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    public interface INetDef
+    {
+        string RuntimeVersion { get; }
+    }
+
+    [ComImport]
+    [Guid("B20ABCF6-3858-1110-8F7F-0000861EF01D")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    public interface INetCore
+    {
+    }
+
+    /// <summary>
+    /// What a host needs of the factory: contexts, boxes, compiled projects, the sandbox, the
+    /// feature bits and the queue of events raised on other threads.
+    /// </summary>
+    [ComImport]
+    [Guid("B20ABCF8-3858-1110-8F7F-0000861EF01D")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    public interface INetFactory
+    {
+        /// <summary>
+        /// References and Imports are CRLF-separated lists; an import "A=B" is an alias.
+        /// </summary>
+        INetContext CreateNetContext(
+            [In()][MarshalAs(UnmanagedType.BStr)] string References,
+            [In()][MarshalAs(UnmanagedType.BStr)] string Imports);
+        INetBox CreateBox([In()][MarshalAs(UnmanagedType.Struct)] object Value);
+        INetDllName CreateNetDllName(
+            [In()][MarshalAs(UnmanagedType.BStr)] string ProjectName,
+            [In()][MarshalAs(UnmanagedType.BStr)] string MacroDir,
+            [In()][MarshalAs(UnmanagedType.BStr)] string CompileId,
+            [In()][MarshalAs(UnmanagedType.BStr)] string LibName,
+            [In()][MarshalAs(UnmanagedType.BStr)] string References,
+            [In()][MarshalAs(UnmanagedType.BStr)] string WWVersion,
+            [In()][MarshalAs(UnmanagedType.BStr)] string EntryPoint,
+            [In()] bool Debug,
+            [In()] bool MemoryOnly,
+            [In()] int CodeId);
+        /// <summary>
+        /// DeniedNames is a CRLF-separated list of namespaces, full type names and
+        /// "Type.Member" names that scripts may not reach.
+        /// </summary>
+        void SetSandbox([In()][MarshalAs(UnmanagedType.BStr)] string DeniedNames);
+        /// <summary>
+        /// Loads a compiled project and initializes it. FileNames are its modules in the order
+        /// Compile had them; the box holds the project for INetBox.CallMain.
+        /// </summary>
+        INetBox LoadDll(
+            [In()][MarshalAs(UnmanagedType.Interface)] INetDllName DllName,
+            [In()][MarshalAs(UnmanagedType.SafeArray, SafeArraySubType = VarEnum.VT_BSTR)] string[] FileNames);
+        /// <summary>
+        /// Ends the project that DllBox holds and unloads it.
+        /// </summary>
+        void UnloadDll(
+            [In()][MarshalAs(UnmanagedType.Interface)] INetDllName DllName,
+            [In()][MarshalAs(UnmanagedType.Interface)] INetBox DllBox);
+        void SetSpecial([In()] int Features);
+        /// <summary>
+        /// Runs the events that other threads queued for the calling thread.
+        /// </summary>
+        void RunPendingEvents();
+    }
+
+    [ComImport]
+    [Guid("B20ABCF9-3858-1110-8F7F-0000861EF01D")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    public interface INetContext
+    {
+        INetType FindType([In()][MarshalAs(UnmanagedType.BStr)] string TypeName);
+    }
+
+    [ComImport]
+    [Guid("B20ABCFB-3858-1110-8F7F-0000861EF01D")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    public interface INetBox
+    {
+        object GetValue();
+        object GetValueVT([In()] int VT);
+        void SetValue([In()] object value);
+        bool IsArray();
+        bool IsComObject();
+        bool IsError();
+        bool IsMissing();
+        bool IsNothing();
+        bool IsReference();
+        bool IsString();
+        int GetLBound([In()] short i);
+        int GetUBound([In()] short i);
+        INetBox ExecMonadicOp([In()] short Opnum);
+        INetBox ExecDyadicOp([In()] short Opnum, [In()][MarshalAs(UnmanagedType.Interface)] INetBox Box);
+        bool ExecBooleanOp([In()] short Opnum, [In()][MarshalAs(UnmanagedType.Interface)] INetBox Box);
+        void ExecAssignOp([In()] short Opnum, [In()][MarshalAs(UnmanagedType.Interface)] INetBox Box);
+        string ToString2();
+        void Dispose();
+        string GetTypeName([In()] bool Raw);
+        INetBox GetIndexed([In()][MarshalAs(UnmanagedType.SafeArray, SafeArraySubType = VarEnum.VT_I4)] int[] indexes);
+        void SetIndexed(
+            [In()][MarshalAs(UnmanagedType.SafeArray, SafeArraySubType = VarEnum.VT_I4)] int[] indexes,
+            [In()][MarshalAs(UnmanagedType.Interface)] INetBox Box);
+        int GetRank();
+        INetBox GetEnumerator();
+        void EnumeratorReset();
+        bool EnumeratorMoveNext();
+        INetBox EnumeratorCurrent();
+        INetBox Copy();
+        void AddRemoveHandler(
+            [In()][MarshalAs(UnmanagedType.Interface)] INetBox EventInfoBox,
+            [In()][MarshalAs(UnmanagedType.Interface)] INetBox NetDelegateBox,
+            [In()] bool Add);
+        INetType GetNetType();
+        INetBox GetEventInfo([In()][MarshalAs(UnmanagedType.BStr)] string EventName);
+        void ReleaseNetDelegates();
+        string CallMain(
+            [In()][MarshalAs(UnmanagedType.Interface)] INetDllName DllName,
+            [In()][MarshalAs(UnmanagedType.BStr)] string Command);
+        void ThrowException();
+        INetBox ManageNetDelegates(
+            [In()][Out()][MarshalAs(UnmanagedType.Interface)] ref INetBox Box,
+            [In()] IntPtr ComDelegate,
+            [In()][MarshalAs(UnmanagedType.Interface)] INetBox EventBox);
+        INetType AsNetType();
+        INetBox GetIndexed2([In()][MarshalAs(UnmanagedType.SafeArray, SafeArraySubType = VarEnum.VT_I4)] int[] indexes);
+        bool IsDynamic();
+        INetBox GetDynamic();
+        INetBox GetDynamicField([In()][MarshalAs(UnmanagedType.BStr)] string FieldName);
+        INetBox GetDynamicIndexed([In()] int Index);
+        int GetDynamicLength();
+        string GetDynamicNames();
+        void SetDynamicField(
+            [In()][MarshalAs(UnmanagedType.BStr)] string FieldName,
+            [In()][MarshalAs(UnmanagedType.Interface)] INetBox Box);
+        INetType GetElementNetType();
+        INetBox AsArray();
+        string AsString([In()] bool @explicit, [In()][Out()] ref bool converted);
+        object GetValueRaw();
+        string GetExceptionDesc();
+        int GetStringBuilderCapacity();
+        void SetStringBuilderValue([In()][MarshalAs(UnmanagedType.BStr)] string Value);
+        string Format(
+            [In()][MarshalAs(UnmanagedType.BStr)] string Style,
+            [In()][MarshalAs(UnmanagedType.BStr)] string LocaleName);
+        INetBox TaskGetResult([In()][Out()][MarshalAs(UnmanagedType.Interface)] ref INetBox Ex);
+        bool TaskIsCompleted();
+        string GetNames();
+        int GetCOMExceptionCode();
+        string GetCOMExceptionDescription();
+        string GetCOMExceptionHelpFile();
+        string GetCOMExceptionSource();
+    }
+
+    [ComImport]
+    [Guid("B20ABCFC-3858-1110-8F7F-0000861EF01D")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    public interface INetMember
+    {
+        string Name();
+        INetType ResultNetType([In()] bool IsSet, [In()][Out()] ref short Dim_, [In()][Out()] ref int VT);
+        /// <summary>
+        /// Args and Ex cross in both directions; ByRefs comes back with one bit per by-ref argument.
+        /// </summary>
+        INetBox InvokeMember(
+            [In()][MarshalAs(UnmanagedType.Interface)] INetBox Box,
+            [In()] short invokekind,
+            [In()][Out()][MarshalAs(UnmanagedType.SafeArray, SafeArraySubType = VarEnum.VT_UNKNOWN)] ref INetBox[] Args,
+            [In()][Out()] ref int ByRefs,
+            [In()][Out()][MarshalAs(UnmanagedType.Interface)] ref INetBox Ex);
+        bool IsMethod();
+        INetType ParamterNetType([In()] short Index);
+    }
+
+    [ComImport]
+    [Guid("B20ABCFD-3858-1110-8F7F-0000861EF01D")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    public interface INetDllName
+    {
+        string DllName();
+        string ProjectPath();
+        string CompileId();
+        string LibName();
+        string References();
+        string WWVersion();
+        string EntryPoint();
+        bool Debug();
+        int CodeId();
+        string Compile(
+            [In()][MarshalAs(UnmanagedType.SafeArray, SafeArraySubType = VarEnum.VT_BSTR)] string[] Sources,
+            [In()][MarshalAs(UnmanagedType.SafeArray, SafeArraySubType = VarEnum.VT_BSTR)] string[] FileNames,
+            [In()][MarshalAs(UnmanagedType.SafeArray, SafeArraySubType = VarEnum.VT_BSTR)] string[] Namespaces);
+        bool CompiledExists();
+        string CallMain([In()][MarshalAs(UnmanagedType.BStr)] string command);
+    }
+
+    /// <summary>
+    /// The host's side: Debug output, the extension objects of a project, VT names, and the calls
+    /// into script callbacks and script objects.
+    /// </summary>
+    [ComImport]
+    [Guid("B20ABCFE-3858-1110-8F7F-0000861EF01D")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    public interface ICOMCallback
+    {
+        void DebugClear();
+        void DebugPrint([In()][MarshalAs(UnmanagedType.BStr)] string Message);
+        void DebugPrintLine();
+        bool IsComType([In()][MarshalAs(UnmanagedType.BStr)] string TypeName);
+        object GetExtension(
+            [In()][MarshalAs(UnmanagedType.BStr)] string ProjectName,
+            [In()][MarshalAs(UnmanagedType.BStr)] string MacroName,
+            [In()][MarshalAs(UnmanagedType.BStr)] string ObjPath);
+        string GetVTName([In()] int VT);
+        /// <summary>
+        /// Hands over, and clears, the exception a script object stored during the last call.
+        /// </summary>
+        void TakeProxyException([In()][Out()][MarshalAs(UnmanagedType.Interface)] ref INetBox Ex);
+        INetBox ComDelegateInvoke(
+            [In()] IntPtr ComDelegate,
+            [In()] bool IsAnEvent,
+            [In()][Out()][MarshalAs(UnmanagedType.SafeArray, SafeArraySubType = VarEnum.VT_UNKNOWN)] ref INetBox[] Args,
+            [In()][Out()][MarshalAs(UnmanagedType.Interface)] ref INetBox Ex);
+    }
+
+    [ComImport]
+    [Guid("00020400-0000-0000-C000-000000000046")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    internal interface IDispatch
+    {
+        void GetTypeInfoCount(ref uint pctinfo);
+        void GetTypeInfo([In()] uint iTInfo, [In()] uint lcid, ref IntPtr ppTInfo);
+    }
+
     // ----- Constants
 
     internal static class _Constant

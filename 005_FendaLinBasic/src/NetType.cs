@@ -26,7 +26,7 @@ namespace FendaLin.Basic
 		private int enumvt_;
 		private int nullablevt_ = -1;
 
-		static private readonly Dictionary<Type,int> simpletypes_ = new Dictionary<Type,int>()
+		static internal readonly Dictionary<Type,int> simpletypes_ = new Dictionary<Type,int>()
 		{
 			{ typeof(Boolean), 1048576 },
 			{ typeof(Byte), 1048579 },
@@ -1791,6 +1791,20 @@ namespace FendaLin.Basic
 				return 1; // value
 
 			return 0; // class
+		}
+
+		public bool IsConvertableFrom(INetType NetType, bool Explicit)
+		{
+			// Answers are cached per source type, one table for implicit and one for explicit.
+			Type fromtype = ((NetType)NetType).deproxiedtype_;
+			var dict = isconvertablefromdict_[Explicit ? 1 : 0];
+			bool result;
+			if ( false == dict.TryGetValue(fromtype, out result) )
+			{
+				result = IsConvertableFrom(deproxiedtype_, fromtype, Explicit);
+				dict.Add(fromtype, result);
+			}
+			return result;
 		}
 
 		public INetMember? ValidateMonadicOp(int Opnum)

@@ -458,7 +458,7 @@ namespace FendaLin.Basic
 				// otherwise this is null.
 				foreach (Type t2 in allowedtypes_.Values)
 				{
-					if (IsExtensionModule(t2, type))
+					if (IsImportedModule(t2, imp) && IsExtensionModule(t2, type))
 					{
 						list.Add(t2);
 					}

@@ -7,7 +7,6 @@ using System.IO;
 using System.Runtime.CompilerServices;
 using System.Text;
 using System.Reflection;
-using System.Windows.Threading;
 
 
 namespace FendaLin.Basic
