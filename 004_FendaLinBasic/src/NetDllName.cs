@@ -81,7 +81,7 @@ namespace FendaLin.Basic
                 if (string.IsNullOrEmpty(path))
                     path = AppDomain.CurrentDomain.GetData("DataDirectory").ToString();
                 
-                dlldir_ = path + "\\FendaLin Basic\\DynamicDll\\";
+                dlldir_ = Path.Combine(path, "FendaLin Basic", "DynamicDll") + Path.DirectorySeparatorChar;
 
                 if (!Directory.Exists(dlldir_))
                 {

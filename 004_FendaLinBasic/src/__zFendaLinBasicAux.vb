@@ -19,7 +19,7 @@ Public Module __zFendaLinBasicAux
 
     Public Sub __zInitialize(Debug As Object)
         __zFendaLinBasicAux.Debug = Debug
-        __zCallback = AppDomain.CurrentDomain.GetData("FendaLin.Basic.__zCallback")
+        __zCallback = System.AppDomain.CurrentDomain.GetData("FendaLin.Basic.__zCallback")
         __zExtensions = __zCallback.Extensions
     End Sub
 
@@ -65,5 +65,5 @@ End Module
 
 ' Ends a macro the way its host ends it; CallMain takes it as a normal end.
 Public Class __zTerminatedException
-    Inherits Exception
+    Inherits System.Exception
 End Class
