@@ -428,9 +428,9 @@ namespace FendaLin.Basic
 				return null;
 			}
 
-			// The cache key combines this assembly, the extended type's assembly and the import,
-			// so the same scan is never repeated for that combination.
-			string key = $"{assembly_.FullName}|{type.Assembly}|{imp}";
+			// The cache key combines this assembly, the extended type and the import, so the same
+			// scan is never repeated for that combination.
+			string key = $"{assembly_.FullName}|{type.AssemblyQualifiedName}|{imp}";
 
 			List<Type> list;
 			if (findextendcache.TryGetValue(key, out list))

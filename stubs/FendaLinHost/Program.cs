@@ -41,6 +41,18 @@ namespace FendaLin.Host
         }
 
         /// <summary>
+        /// The project's INetDllName: its DLL is named after the project and a hash of the
+        /// sources, so unchanged sources find the DLL compiled before.
+        /// </summary>
+        public static INetDllName CreateDllName(INetFactory factory, string projectpath, MacroProject project, string[] texts, bool memoryonly)
+        {
+            string compileid = Convert.ToHexString(SHA1.HashData(Encoding.UTF8.GetBytes(string.Join("\0", texts)))).Substring(0, 16);
+            string libname = "Z" + new string(Path.GetFileNameWithoutExtension(projectpath).Where(char.IsLetterOrDigit).ToArray());
+            return factory.CreateNetDllName(projectpath, Path.GetDirectoryName(projectpath), compileid, libname,
+                "|Host|Object\r\n", new NetUtil().Version(), project.EntryPoint, true, memoryonly, 0);
+        }
+
+        /// <summary>
         /// Drives FendaLin.Basic as the interpreter does: NetUtil, the factory, the project's
         /// INetDllName (compiled unless its DLL is still there), then load, Main and unload.
         /// Returns the compile or run-time error, or null.
@@ -57,10 +69,7 @@ namespace FendaLin.Host
                 host.Factory = factory;
 
                 MacroProject project = MacroProject.Translate(names, texts);
-                string compileid = Convert.ToHexString(SHA1.HashData(Encoding.UTF8.GetBytes(string.Join("\0", texts)))).Substring(0, 16);
-                string libname = "Z" + new string(Path.GetFileNameWithoutExtension(projectpath).Where(char.IsLetterOrDigit).ToArray());
-                INetDllName dllname = factory.CreateNetDllName(projectpath, Path.GetDirectoryName(projectpath), compileid, libname,
-                    "|Host|Object\r\n", util.Version(), project.EntryPoint, true, memoryonly, 0);
+                INetDllName dllname = CreateDllName(factory, projectpath, project, texts, memoryonly);
 
                 if (!dllname.CompiledExists())
                 {
