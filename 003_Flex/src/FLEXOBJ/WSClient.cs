@@ -32,12 +32,12 @@ namespace FLEXOBJ
         /// </summary>
         PipeClient GetObjClient(int nWsId)
         {
-            var pipeClient = m_pipeClientManager.GetExisting(FlexService.FlexOBJ, nWsId);
+            var pipeClient = m_pipeClientManager.GetExisting(FlexService.FLEX_OBJ, nWsId);
             if (pipeClient == null)
             {
                 //map to flexobj pipe server
                 pipeClient = Task.Run(async () =>
-                    await m_pipeClientManager.AddPipeClient(FlexService.FlexOBJ, nWsId).ConfigureAwait(false)).Result;
+                    await m_pipeClientManager.AddPipeClient(FlexService.FLEX_OBJ, nWsId).ConfigureAwait(false)).Result;
 
                 if (pipeClient != null && (!pipeClient.IsConnected))
                 {

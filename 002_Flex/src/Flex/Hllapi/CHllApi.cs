@@ -300,6 +300,7 @@ namespace Flex.Hllapi
         /// The class has no public modifier, so it is internal and can be used only inside this
         /// assembly, unlike the public types around it.
         /// </summary>
+        None = 0,
         FLEX_PS = 190,
         FLEX_WS = 191,
         FLEX_OBJ = 192
