@@ -21,13 +21,24 @@ namespace FendaLin.Host
 
     public static class Program
     {
-        public static int Main(string[] args)
+        /// <summary>
+        /// The notice FendaLin.Basic calls, as a native function, with the text of an exception
+        /// that nothing caught.
+        /// </summary>
+        [UnmanagedCallersOnly]
+        private static void OnUnhandledException(IntPtr message)
+        {
+            Console.Error.WriteLine("Unhandled exception: " + Marshal.PtrToStringUni(message));
+        }
+
+        public static unsafe int Main(string[] args)
         {
             if (args.Length == 0)
             {
                 Console.Error.WriteLine("usage: FendaLinHost MODULE.vb [MODULE.vb ...]");
                 return 64;
             }
+            new NetUtil().SetUnhandledExceptionNotice((IntPtr)(delegate* unmanaged<IntPtr, void>)&OnUnhandledException);
 
             var host = new HostCallback(Console.Out);
             host.RegisterExtension("Host", new HostObject());

@@ -153,6 +153,10 @@ namespace FendaLin.Basic.Tests
             Assert.Equal(6, host.Late(list, "ElementAt", Host.Method, 1));
             INetMember first = host.Validate(host.Type("List`1[System.Int32]"), "First", Host.Method, null);
             Assert.Equal(5, host.Invoke(first, list, Host.Method, new INetBox[0]));
+
+            // Without Imports System.Linq its extension methods are not there.
+            var plain = new Host("System.Text");
+            Assert.Throws<MissingMethodException>(() => plain.Late(plain.Box(new List<int> { 5 }), "First", Host.Method));
         }
 
         [Fact]

@@ -50,6 +50,14 @@ namespace FendaLin.Basic.Tests
         }
 
         [Fact]
+        public void AMacroEndedByItsHostEndsNormally()
+        {
+            var host = new Host();
+            Assert.Null(Run(host, ProjectPath("ended"), "Sub Main()\r\n    Debug.Print(\"before\")\r\n    Throw New __zTerminatedException()\r\n    Debug.Print(\"after\")\r\nEnd Sub\r\n"));
+            Assert.Equal("before" + Environment.NewLine, host.Output.ToString());
+        }
+
+        [Fact]
         public void ASecondRunFindsTheCompiledDll()
         {
             var host = new Host();
