@@ -46,19 +46,13 @@ namespace FendaLin.Basic
 
 		public INetType? FindType(string TypeName)
 		{
-			Type? t = FindType_(TypeName);
-			if ( t == null || t == typeof(_AmbiguousType) )
-				return null;
-			return factory_.FindOrCreateNetType(t, null);
-		}
-
-		internal Type? FindType_(string TypeName)
-		{
 			TypeName = Unalias(TypeName);
 			Type? t = null;
 			foreach ( _Reference reference in references_ )
 				reference.FindType(TypeName, importdefs_.Imps, ref t);
-			return t;
+			if ( t == null || t == typeof(_AmbiguousType) )
+				return null;
+			return factory_.FindOrCreateNetType(t, null);
 		}
 
 		/// <summary>

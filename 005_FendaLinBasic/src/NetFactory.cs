@@ -181,8 +181,7 @@ namespace FendaLin.Basic
 		/// </summary>
 		internal object? Cast(object value, Type type, int[]? typemap, Type fromtype, bool explicitcast)
 		{
-			if ( type.IsInstanceOfType(value) )
-				return value;
+			// ModuleCast also passes a value that already is of the type.
 			object? proxy = ModuleCast(value, type, typemap, true);
 			if ( proxy != null )
 				return proxy;
