@@ -652,7 +652,7 @@ namespace FendaLin.Basic
     public INetType ParamterNetType(short Index)
     {
       Type t = GetParameterType(Index);
-      return factory_.FindOrCreateNetType(t, resulttypemap_);
+      return t == null ? null : factory_.FindOrCreateNetType(t, resulttypemap_);
     }
 
     /// <summary>

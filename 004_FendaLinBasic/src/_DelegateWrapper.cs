@@ -193,12 +193,15 @@ namespace FendaLin.Basic
 				{
 					_PendingEvent pendingEvent = this.factory_.EnqueueEvent(this.threadid_, this, Args, eventWaitHandle, eventWaitHandle2);
 					// If the owning thread has not taken the call within 1000 ms, the pending call
-					// is aborted. The wait below still blocks until it completes.
+					// is discarded and the caller stops waiting.
 					if (!eventWaitHandle.WaitOne(1000))
 					{
 						pendingEvent.Abort();
 					}
-					eventWaitHandle2.WaitOne();
+					if (!pendingEvent.Aborted)
+					{
+						eventWaitHandle2.WaitOne();
+					}
 					result = pendingEvent.InvokeCompleted(Args);
 				}
 			}

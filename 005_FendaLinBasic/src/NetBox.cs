@@ -901,7 +901,7 @@ namespace FendaLin.Basic
 					// See WC-2778.
 					// No Flatten because of problem in threads issue scenario.
 					if ( task.Exception.InnerExceptions.Count == 1)
-						taskException = task.Exception.InnerException.InnerException;
+						taskException = task.Exception.InnerException;
 					else
 						taskException = task.Exception;
 				}

@@ -321,7 +321,13 @@ namespace FendaLin.Basic
 			if ( tick != -1 )
 				name = name.Substring(0, tick);
 			if ( type.IsNested )
-				name = AdjustedTypeName(type.DeclaringType!, typemap, new _ImportDefs(), depth + 1, fullname, vbnames) + "." + name;
+			{
+				// A type nested in a closed generic is named after the closed declaring type.
+				Type outer = type.DeclaringType!;
+				if ( outer.IsGenericTypeDefinition && type.IsConstructedGenericType )
+					outer = outer.MakeGenericType(type.GetGenericArguments().Take(outer.GetGenericArguments().Length).ToArray());
+				name = AdjustedTypeName(outer, typemap, new _ImportDefs(), depth + 1, fullname, vbnames) + "." + name;
+			}
 			else if ( fullname && false == string.IsNullOrEmpty(type.Namespace) )
 				name = type.Namespace + "." + name;
 			if ( own > 0 )

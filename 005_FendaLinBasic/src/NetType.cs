@@ -557,6 +557,32 @@ namespace FendaLin.Basic
 			return factory_.CreateBox(res);
 		}
 
+		/// <summary>
+		/// Type.InvokeMember takes the named values from the front of its arguments, while the host
+		/// passes them last; the values go back in the host's order, by-ref results included.
+		/// </summary>
+		static Object? InvokeNamed(Type t, string name, BindingFlags bf, Binder binder, Object? target,
+			Object?[]? values, ParameterModifier[]? parammods, String?[]? Names)
+		{
+			int named = values == null || Names == null ? 0 : Names.Length;
+			if ( named == 0 )
+				return t.InvokeMember(name, bf, binder, target, values, parammods, null, Names);
+
+			int positional = values!.Length - named;
+			Object?[] args = new Object?[values.Length];
+			Array.Copy(values, positional, args, 0, named);
+			Array.Copy(values, 0, args, named, positional);
+			try
+			{
+				return t.InvokeMember(name, bf, binder, target, args, parammods, null, Names);
+			}
+			finally
+			{
+				Array.Copy(args, 0, values, positional, named);
+				Array.Copy(args, named, values, 0, positional);
+			}
+		}
+
 		private object? InvokeMember_(Object? Target, NetContext? Context, string? MemberName,
 			Int16 InvokeKind, ref Object?[]? values, String?[]? Names, ref int Hint)
 		{
@@ -710,7 +736,7 @@ namespace FendaLin.Basic
 									// A value-type target is invoked through a boxed ValueType so
 									// that mutations made by the member land in the box, which is
 									// then stored back into Target.
-									result = t.InvokeMember(MemberName!, bf, binder, st, values, parammods, null, Names);
+									result = InvokeNamed(t, MemberName!, bf, binder, st, values, parammods, Names);
 									last_exception = null;
 									retry_exception = null;
 									Target = st;
@@ -718,7 +744,7 @@ namespace FendaLin.Basic
 								else
 								{
 									Target = TryComCast(Target, t);
-									result = t.InvokeMember(MemberName!, bf, binder, Target, values, parammods, null, Names);
+									result = InvokeNamed(t, MemberName!, bf, binder, Target, values, parammods, Names);
 									last_exception = null;
 									retry_exception = null;
 								}
@@ -816,7 +842,7 @@ namespace FendaLin.Basic
 												_Binder vbinder = new _Binder(factory_, vt, typemap_);
 												// An empty member name invokes the default member of
 												// the returned object.
-												result = vt.InvokeMember("", bf, vbinder, obj, values, parammods, null, Names);
+												result = InvokeNamed(vt, "", bf, vbinder, obj, values, parammods, Names);
 												last_exception = null;
 												retry_exception = null;
 											}
@@ -1873,6 +1899,9 @@ namespace FendaLin.Basic
 			case 3:
 				opname = "op_IntegerDivision";
 				break;
+			case 4:
+				opname = "op_Modulus";
+				break;
 			case 5:
 				opname = "op_Addition";
 				break;
@@ -1895,7 +1924,7 @@ namespace FendaLin.Basic
 				opname = "op_GreaterThan";
 				break;
 			case 12:
-				opname = "op_GreaterThanEqual";
+				opname = "op_GreaterThanOrEqual";
 				break;
 			case 13:
 				opname = "op_Equality";

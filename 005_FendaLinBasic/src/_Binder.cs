@@ -122,6 +122,9 @@ namespace FendaLin.Basic
           }
           else
           {
+            // Early-bound calls reach a script object passed for a delegate here.
+            if (NetType.IsDelegate(type))
+              return CoerceArg(value, type, culture);
             if (type.IsInterface)
             {
               var instance = factory_.ModuleCast(value, type, typemap_, true);

@@ -157,13 +157,13 @@ namespace FendaLin.Basic
       using (EventWaitHandle e2 = new EventWaitHandle(false, EventResetMode.ManualReset)) {
         _PendingEvent pe = factory_.EnqueueEvent(threadid_, this, Args, e1, e2);
 
-        // If the queued call has not started within one second it is marked aborted, but the wait
-        // for completion still follows.
+        // If the queued call has not started within one second it is discarded and the caller
+        // stops waiting; a call that has started is waited for until it completes.
         if (!e1.WaitOne(1000)) // allow caller to abort pending
           pe.Abort();
 
-        // Waits with no timeout until the owning thread finishes or discards the call.
-        e2.WaitOne();
+        if (!pe.Aborted)
+          e2.WaitOne();
 
         return pe.InvokeCompleted(Args);  
       }

@@ -51,7 +51,8 @@ namespace FendaLin.Basic
     {
       lock (pendingeventslock_)
       {
-        aborted_ = true;
+        // A call that has already started runs on and signals its completion.
+        aborted_ = !ewhstarted_.WaitOne(0);
       }
     }
 

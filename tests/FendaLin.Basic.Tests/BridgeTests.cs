@@ -87,6 +87,9 @@ namespace FendaLin.Basic.Tests
             INetMember minus = date.ValidateDyadicOp(6, span, span.VT());
             Assert.Equal("op_Subtraction", minus.Name());
             Assert.Equal(new DateTime(2026, 1, 1), host.Invoke(minus, null, Host.Static, host.Boxes(new DateTime(2026, 1, 2), TimeSpan.FromDays(1))));
+            Assert.Equal(true, host.Invoke(span.ValidateDyadicOp(12, span, span.VT()), null, Host.Static, host.Boxes(TimeSpan.FromDays(1), TimeSpan.FromDays(1))));
+            INetType dec = host.Type("Decimal");
+            Assert.Equal(2.5m, host.Invoke(dec.ValidateDyadicOp(4, dec, dec.VT()), null, Host.Static, host.Boxes(17.5m, 5m)));
             Assert.Equal("op_UnaryNegation", span.ValidateMonadicOp(37).Name());
             Assert.Null(span.ValidateMonadicOp(38));
 
@@ -136,6 +139,16 @@ namespace FendaLin.Basic.Tests
             host.Late(box, "Count", Host.SetAdd, 5);
             host.Late(box, "Count", Host.SetAdd, 5);
             Assert.Equal(10, ((Counter)box.GetValueRaw()).Count);
+
+            // Named arguments come last from the host; by-ref values go back in that order.
+            args = host.Boxes(2.75, 1);
+            hint = 0;
+            Assert.Equal(2.8, host.Type("Math").InvokeMember(null, host.Context, "Round", Host.Static, ref args, new[] { "digits" }, ref hint, ref ex).GetValueRaw());
+            args = host.Boxes(0, "42");
+            hint = 0;
+            Assert.Equal(true, i.InvokeMember(null, host.Context, "TryParse", Host.Static, ref args, new[] { "s" }, ref hint, ref ex).GetValueRaw());
+            Assert.Equal(42, args[0].GetValueRaw());
+            Assert.Null(ex);
 
             args = host.Boxes("x");
             hint = 0;
@@ -244,6 +257,22 @@ namespace FendaLin.Basic.Tests
             box.AddRemoveHandler(eventinfo, handler, false);
             counter.Raise(5);
             Assert.Equal(new[] { 3, 4 }, seen);
+
+            // Called as a plain delegate from another thread, the call waits for the queue, and
+            // is discarded when the queue is not run within a second.
+            table = null;
+            INetBox plain = eventinfo.ManageNetDelegates(ref table, callback, host.Box(null));
+            box.AddRemoveHandler(eventinfo, plain, true);
+            thread = new Thread(() => counter.Raise(6)) { IsBackground = true };
+            thread.Start();
+            while (seen.Count < 3)
+                host.Factory.RunPendingEvents();
+            Assert.True(thread.Join(5000));
+            thread = new Thread(() => counter.Raise(7)) { IsBackground = true };
+            thread.Start();
+            Assert.True(thread.Join(5000));
+            host.Factory.RunPendingEvents();
+            Assert.Equal(new[] { 3, 4, 6 }, seen);
         }
 
         [Fact]
@@ -269,6 +298,8 @@ namespace FendaLin.Basic.Tests
             INetBox ex = null;
             Assert.Equal(5, host.Box(Task.FromResult(5)).TaskGetResult(ref ex).GetValueRaw());
             Assert.Null(ex);
+            host.Box(Task.FromException<int>(new InvalidOperationException("sensor offline"))).TaskGetResult(ref ex);
+            Assert.Equal("sensor offline", ((Exception)ex.GetValueRaw()).Message);
             Assert.Equal("outer // Inner Exception: inner line",
                 host.Box(new Exception("outer", new Exception("inner\r\nline"))).GetExceptionDesc());
         }
