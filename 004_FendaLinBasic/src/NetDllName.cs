@@ -77,7 +77,7 @@ namespace FendaLin.Basic
         {
             if (dlldir_ == null)
             {
-                var path = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+                var path = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create);
                 if (string.IsNullOrEmpty(path))
                     path = AppDomain.CurrentDomain.GetData("DataDirectory").ToString();
                 
@@ -557,7 +557,8 @@ namespace FendaLin.Basic
             var expiry = DateTime.UtcNow - new TimeSpan(5, 0, 0);
             if (File.Exists(path) && File.GetLastAccessTimeUtc(path) > expiry)
             { 
-                try { exists = true; File.SetLastAccessTimeUtc(path, DateTime.UtcNow); }
+                // The symbols are kept as long as their DLL.
+                try { exists = true; File.SetLastAccessTimeUtc(path, DateTime.UtcNow); File.SetLastAccessTimeUtc(Path.ChangeExtension(path, "pdb"), DateTime.UtcNow); }
                 catch { }
             }
             return exists;
@@ -607,6 +608,9 @@ namespace FendaLin.Basic
                     var hr = System.Runtime.InteropServices.Marshal.GetHRForException(e);
                     var m = "(" + hr.ToString() + ") " + e.Message.Replace("\r\n", " ").Replace("\n", " ");
 
+                    // Without a frame in a macro the message comes back without a location.
+                    if (ML == null)
+                        return m;
                     return string.Format("{0}\r\n[{1}#{2}@{3}] ???", m, ML._MacroName, ML._Line, ML._Offset);
                 }
             }

@@ -3,6 +3,8 @@
 Option Strict Off
 Option Explicit On
 
+Imports System
+
 Public Module __zFendaLinBasicAux
     Public Const __zProjectName As String = "{{ProjectName}}"
     Public Const __zCompileId As String = "{{CompileId}}"

@@ -22,7 +22,7 @@ namespace FendaLin.Host
         /// <summary>
         /// Each macro becomes a namespace holding the module __zScript, with the '{{Extensions}}
         /// marker after the macro's code and a __zCreateModuleInfo block that maps the generated
-        /// lines back to the macro's own: leading Imports and Option lines stay in front.
+        /// lines back to the macro's own: leading Imports, Option and comment lines stay in front.
         /// </summary>
         public static MacroProject Translate(string[] macronames, string[] texts)
         {
@@ -39,7 +39,7 @@ namespace FendaLin.Host
                     text += "\r\n";
 
                 int head = 0;
-                while (head < text.Length && Regex.IsMatch(text.Substring(head), @"^\s*(Imports|Option)\b[^\r]*\r\n|^\s*\r\n", RegexOptions.IgnoreCase))
+                while (head < text.Length && Regex.IsMatch(text.Substring(head), @"^\s*(Imports|Option|Rem)\b[^\r]*\r\n|^\s*('[^\r]*)?\r\n", RegexOptions.IgnoreCase))
                     head = text.IndexOf("\r\n", head) + 2;
 
                 string ns = "Macro" + i;

@@ -51,16 +51,25 @@ namespace FendaLin.Host
             return 1;
         }
 
+        private static readonly string RuntimeDir = Path.GetDirectoryName(typeof(object).Assembly.Location);
+
+        /// <summary>
+        /// The Host extension, and the assemblies that System.Linq needs as '&' references.
+        /// </summary>
+        private static readonly string References = "|Host|Object\r\n" +
+            "|&" + Path.Combine(RuntimeDir, "System.Linq.dll") + "|\r\n" +
+            "|&" + Path.Combine(RuntimeDir, "System.Collections.dll") + "|\r\n";
+
         /// <summary>
         /// The project's INetDllName: its DLL is named after the project and a hash of the
-        /// sources, so unchanged sources find the DLL compiled before.
+        /// module names and sources, so unchanged modules find the DLL compiled before.
         /// </summary>
         public static INetDllName CreateDllName(INetFactory factory, string projectpath, MacroProject project, string[] texts, bool memoryonly)
         {
-            string compileid = Convert.ToHexString(SHA1.HashData(Encoding.UTF8.GetBytes(string.Join("\0", texts)))).Substring(0, 16);
+            string compileid = Convert.ToHexString(SHA1.HashData(Encoding.UTF8.GetBytes(string.Join("\0", project.FileNames.Concat(texts))))).Substring(0, 16);
             string libname = "Z" + new string(Path.GetFileNameWithoutExtension(projectpath).Where(char.IsLetterOrDigit).ToArray());
             return factory.CreateNetDllName(projectpath, Path.GetDirectoryName(projectpath), compileid, libname,
-                "|Host|Object\r\n", new NetUtil().Version(), project.EntryPoint, true, memoryonly, 0);
+                References, new NetUtil().Version(), project.EntryPoint, true, memoryonly, 0);
         }
 
         /// <summary>

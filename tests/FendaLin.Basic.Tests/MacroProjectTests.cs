@@ -50,6 +50,13 @@ namespace FendaLin.Basic.Tests
         }
 
         [Fact]
+        public void AProjectWithoutMainCompilesAndItsRunSaysSo()
+        {
+            string error = Run(new Host(), ProjectPath("functions"), "Function Twice(x As Integer) As Integer\r\n    Return 2 * x\r\nEnd Function\r\n");
+            Assert.Equal("(-2146233088) Not an executable project", error);
+        }
+
+        [Fact]
         public void AMacroEndedByItsHostEndsNormally()
         {
             var host = new Host();
