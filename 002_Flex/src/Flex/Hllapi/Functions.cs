@@ -32,7 +32,8 @@ namespace Flex.Hllapi
         {
             char cShortName = (char)HllDataStr[0];
             Send(HllFunc, cShortName, HllDataStr, ref HllDataLen, ref PsPosRetCode);
-            if (PsPosRetCode == RETURNCODE.WHLLOK)
+            // A busy or inhibited session is connected all the same.
+            if (PsPosRetCode == RETURNCODE.WHLLOK || PsPosRetCode == RETURNCODE.WHLLPSBUSY || PsPosRetCode == RETURNCODE.WHLLINHIBITED)
                 m_cConnected = cShortName;
         }
 
@@ -105,7 +106,8 @@ namespace Flex.Hllapi
         public void func33(ref ushort HllFunc, byte[] HllDataStr, ref ushort HllDataLen, ref ushort PsPosRetCode) => Connected(HllFunc, HllDataStr, ref HllDataLen, ref PsPosRetCode);
         public void func34(ref ushort HllFunc, byte[] HllDataStr, ref ushort HllDataLen, ref ushort PsPosRetCode) => Connected(HllFunc, HllDataStr, ref HllDataLen, ref PsPosRetCode);
         public void func40(ref ushort HllFunc, byte[] HllDataStr, ref ushort HllDataLen, ref ushort PsPosRetCode) => Connected(HllFunc, HllDataStr, ref HllDataLen, ref PsPosRetCode);
-        public void func99(ref ushort HllFunc, byte[] HllDataStr, ref ushort HllDataLen, ref ushort PsPosRetCode) => Connected(HllFunc, HllDataStr, ref HllDataLen, ref PsPosRetCode);
+        // CONVERT names its session in the first byte, then 'P' or 'R'.
+        public void func99(ref ushort HllFunc, byte[] HllDataStr, ref ushort HllDataLen, ref ushort PsPosRetCode) => Named(HllFunc, HllDataStr, ref HllDataLen, ref PsPosRetCode);
         public void func101(ref ushort HllFunc, byte[] HllDataStr, ref ushort HllDataLen, ref ushort PsPosRetCode) => Named(HllFunc, HllDataStr, ref HllDataLen, ref PsPosRetCode);
         public void func102(ref ushort HllFunc, byte[] HllDataStr, ref ushort HllDataLen, ref ushort PsPosRetCode) => Named(HllFunc, HllDataStr, ref HllDataLen, ref PsPosRetCode);
         public void func104(ref ushort HllFunc, byte[] HllDataStr, ref ushort HllDataLen, ref ushort PsPosRetCode) => Named(HllFunc, HllDataStr, ref HllDataLen, ref PsPosRetCode);
