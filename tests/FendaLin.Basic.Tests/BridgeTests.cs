@@ -265,7 +265,7 @@ namespace FendaLin.Basic.Tests
             box.AddRemoveHandler(eventinfo, plain, true);
             thread = new Thread(() => counter.Raise(6)) { IsBackground = true };
             thread.Start();
-            while (seen.Count < 3)
+            while (seen.Count < 3 && thread.IsAlive)
                 host.Factory.RunPendingEvents();
             Assert.True(thread.Join(5000));
             thread = new Thread(() => counter.Raise(7)) { IsBackground = true };
