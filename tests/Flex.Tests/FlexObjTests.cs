@@ -65,5 +65,21 @@ namespace Flex.Tests
             Assert.Equal(4, sessions[1].Wsid);
             Assert.Equal(@"C:\Flex\a.aha", sessions[1].FullName);
         }
+
+        public struct Cell
+        {
+            public string Text;
+            public sbyte Offset;
+            public char Mark;
+        }
+
+        [Fact]
+        public void StructsAndSignedBytesRoundTrip()
+        {
+            var cells = new List<Cell> { new Cell { Text = "a", Offset = -3, Mark = 'x' }, new Cell { Text = "b", Offset = 7, Mark = 'y' } };
+            var back = ObjectSerializer.StringToObject2<Cell>(ObjectSerializer.ObjectToString(cells));
+            Assert.Equal(cells, back);
+            Assert.Equal(cells[0], ObjectSerializer.StringToObject<Cell>(ObjectSerializer.ObjectToString(cells[0])));
+        }
     }
 }

@@ -1,6 +1,9 @@
 using System;
+using System.IO;
+using System.IO.MemoryMappedFiles;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Threading;
 using Flex.Hllapi;
 using Flex.HllapiC;
 using Xunit;
@@ -96,6 +99,23 @@ namespace Flex.Tests
             Assert.Equal(new byte[312], Call(FunctionCode.QUERYSESSIONS, Filled(312, 0xFF), ref len, ref rc));
             Assert.Equal(0, len);
             Assert.Equal(RETURNCODE.WHLLOK, rc);
+        }
+
+        [Fact]
+        public void AnUnreadableSharedSpaceLeavesItsLockFree()
+        {
+            // A read-only shared space refuses the read-write view the lookups ask for.
+            string path = Path.GetTempFileName();
+            File.WriteAllBytes(path, new byte[16]);
+            using (var file = new FileStream(path, FileMode.Open, FileAccess.Read))
+            using (MemoryMappedFile.CreateFromFile(file, @"Local\FlexMMF_FlexSharedSpace", 0, MemoryMappedFileAccess.Read, HandleInheritability.None, false))
+            {
+                Assert.Equal(0, MMFClient.GetShortnameInfo('A').used);
+                var other = new Thread(() => MMFClient.GetWsIds()) { IsBackground = true };
+                other.Start();
+                Assert.True(other.Join(2000));
+            }
+            File.Delete(path);
         }
 
         [Fact]

@@ -237,7 +237,7 @@ namespace FLEXOBJ
         }
 
         /// <summary>
-        /// A session created here is added only to this workspace list, not to the system session
+        /// A session created here is added to this workspace list and to the system session
         /// collection.
         /// </summary>
         internal SESSION Connect(string connectionSettings)
@@ -253,6 +253,7 @@ namespace FLEXOBJ
             {
                 session = new SESSION(m_System, this, sessInfo);
                 m_lsWorkspaceSessions.Add(session);
+                m_System.Sessions.InternalAdd(session);
             }
 
             return session;

@@ -45,7 +45,11 @@ namespace FLEXOBJ
                     var blRet = Task.Run(async () => await pipeClient.StartClientPipeAsync().ConfigureAwait(false))
                         .Result;
                     if (blRet == false)
+                    {
+                        // Dropped from the cache, so the next call adds and starts a fresh client.
+                        m_pipeClientManager.RemovePipeClient(pipeClient);
                         pipeClient = null;
+                    }
                 }
             }
 

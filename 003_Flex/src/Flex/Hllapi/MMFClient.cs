@@ -32,12 +32,16 @@ namespace Flex.Hllapi {
             try {
                 using (var mmf = MemoryMappedFile.OpenExisting(SharedSpaceName)) {
                     WaitMutex();
-                    using (var accessor = mmf.CreateViewAccessor(0, ShortNameAreaSize)) {
-                        // Records are 4 bytes each, so the third short name (index 2) is read from
-                        // offset 8.
-                        accessor.Read(nIndex * 4, out shName);
+                    try {
+                        using (var accessor = mmf.CreateViewAccessor(0, ShortNameAreaSize)) {
+                            // Records are 4 bytes each, so the third short name (index 2) is read
+                            // from offset 8.
+                            accessor.Read(nIndex * 4, out shName);
+                        }
                     }
-                    ReleaseMutex();
+                    finally {
+                        ReleaseMutex();
+                    }
                 }
             }
             catch (Exception) {
@@ -55,11 +59,15 @@ namespace Flex.Hllapi {
             try {
                 using (var mmf = MemoryMappedFile.OpenExisting(SharedSpaceName)) {
                     WaitMutex();
-                    // The id table starts right after the short-name area, at offset 376.
-                    using (var accessor = mmf.CreateViewAccessor(ShortNameAreaSize, WsIdCount)) {
-                        accessor.ReadArray(0, aWsIds, 0, WsIdCount);
+                    try {
+                        // The id table starts right after the short-name area, at offset 376.
+                        using (var accessor = mmf.CreateViewAccessor(ShortNameAreaSize, WsIdCount)) {
+                            accessor.ReadArray(0, aWsIds, 0, WsIdCount);
+                        }
                     }
-                    ReleaseMutex();
+                    finally {
+                        ReleaseMutex();
+                    }
                 }
             }
             catch (Exception) {

@@ -36,11 +36,12 @@ namespace Flex.Hllapi {
                 case TypeCode.Int16: bw.Write((short)obj); break;
                 // Null strings are written as empty, so they come back as empty rather than null.
                 case TypeCode.String: bw.Write(((string)obj) ?? ""); break;
+                // SByte keeps the two-byte form, sign-extended so negative values fit.
+                case TypeCode.SByte: bw.Write((short)(sbyte)obj); break;
                 case TypeCode.UInt16:
                 case TypeCode.Char:
-                case TypeCode.SByte:
-                // UInt16, Char, SByte and any other type share a two-byte unsigned form; values
-                // outside 0 to 65535 make Convert throw.
+                // UInt16, Char and any other type share a two-byte unsigned form; values outside
+                // 0 to 65535 make Convert throw.
                 default: bw.Write(Convert.ToUInt16(obj)); break;
             }
         }
@@ -107,9 +108,9 @@ namespace Flex.Hllapi {
                 case TypeCode.Byte: oValue = br.ReadByte(); break;
                 case TypeCode.Int16: oValue = br.ReadInt16(); break;
                 case TypeCode.String: oValue = br.ReadString(); break;
+                case TypeCode.SByte: oValue = (sbyte)br.ReadInt16(); break;
+                case TypeCode.Char: oValue = (char)br.ReadUInt16(); break;
                 case TypeCode.UInt16:
-                case TypeCode.Char:
-                case TypeCode.SByte:
                 default: oValue = br.ReadUInt16(); break;
             }
             return oValue;
@@ -180,9 +181,10 @@ namespace Flex.Hllapi {
                 var lsObj = new List<T>(nCount);
                 FieldInfo[] aFields = typeof(T).GetFields(BindingFlags.Instance | BindingFlags.Public);
                 for (int i = 0; i < nCount; ++i) {
-                    T obj = new T();
-                    ReadFields<T>(br, aFields, ref obj);
-                    lsObj.Add(obj);
+                    // Boxed first, as in StringToObject, so a struct's fields are set in the box.
+                    object obj = new T();
+                    ReadFields<object>(br, aFields, ref obj);
+                    lsObj.Add((T)obj);
                 }
                 return lsObj;
             }
@@ -225,7 +227,7 @@ namespace Flex.Hllapi {
                 if (o is string s)
                     sObjs += s;
                 else if (o is byte[] a)
-                    sObjs += System.Text.Encoding.ASCII.GetString(a);
+                    sObjs += AsciiEx.GetString(a);
                 else if (o is char c)
                     sObjs += c;
                 else
