@@ -310,7 +310,7 @@ namespace FendaLin.Basic
                 var blk_ter = "Friend Sub __zTerminate\r\n";
 
                 // Join the the macro's extenions and the global extensions
-                var all_ext = new Dictionary<string, Extension>(all_extensions_[macro_ndx]);
+                var all_ext = new Dictionary<string, Extension>(all_extensions_[macro_ndx], StringComparer.InvariantCultureIgnoreCase);
                 foreach (var ext_ in all_extensions_[filecount].Values)
                     if (!all_ext.ContainsKey(ext_._Name))
                         all_ext[ext_._Name] = ext_;
@@ -647,10 +647,16 @@ namespace FendaLin.Basic
             // The callback is handed over through AppDomain data because it cannot be passed as an
             // argument, and it is cleared again right after the call.
             AppDomain.CurrentDomain.SetData("FendaLin.Basic.__zCallback", callback);
-            CallDll(assemb, libname_, "__zInitialize", new object[] { new _Debug(comcallback) });
-            AppDomain.CurrentDomain.SetData("FendaLin.Basic.__zCallback", null);
+            try
+            {
+                CallDll(assemb, libname_, "__zInitialize", new object[] { new _Debug(comcallback) });
+            }
+            finally
+            {
+                AppDomain.CurrentDomain.SetData("FendaLin.Basic.__zCallback", null);
 
-            factory_.Extensions = oldextensions;
+                factory_.Extensions = oldextensions;
+            }
         }
 
         internal object MapLocation(Assembly assemb, string libname, object index, int line, int offset)

@@ -535,8 +535,10 @@ namespace FendaLin.Basic
             {
               result = mi.Invoke(newinstance, BindingFlags.Default, binder, Values, null);
               // The method may have changed the boxed struct, so the box is updated with it;
-              // otherwise that change would be lost.
-              box.SetValue(instanceValue);
+              // otherwise that change would be lost. A struct read through memberinfo1_ is not
+              // the box's own value and is not written back.
+              if(memberinfo1_==null)
+                box.SetValue(instanceValue);
             }
 
             // Make sure we don't return a type that is not allowed.
@@ -574,9 +576,11 @@ namespace FendaLin.Basic
             for(int i=0;i<len;i++)
             {
               // overhead skips the extension "this" parameter, so bit i matches script argument i:
-              // with an extension and parameters (this, ref a), bit 0 is for a.
-              if(parameterinfo[overhead].ParameterType.IsByRef)
-                ByRefs |= 1<<i;
+              // with an extension and parameters (this, ref a), bit 0 is for a. With named
+              // arguments the bit is that of the argument the parameter was given by.
+              int bit = param2arg_==null ? i : param2arg_[overhead] - (extension_ ? 1 : 0);
+              if(parameterinfo[overhead].ParameterType.IsByRef && bit>=0 && bit<31)
+                ByRefs |= 1<<bit;
               overhead++;
             }
           }
@@ -594,8 +598,9 @@ namespace FendaLin.Basic
             {
               fi.SetValue(newinstance, Values[0], BindingFlags.Default, binder, null);
               // Same as for methods: a field set on a struct changes only the boxed copy, so it is
-              // written back to the box.
-              box.SetValue(instanceValue);
+              // written back to the box, unless the struct came through memberinfo1_.
+              if(memberinfo1_==null)
+                box.SetValue(instanceValue);
             }
           }
           else

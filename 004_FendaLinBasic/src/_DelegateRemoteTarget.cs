@@ -734,7 +734,7 @@ namespace FendaLin.Basic
 				{
 					// bin stays true when no parameter before the last is by reference, and bbr
 					// stays true when every parameter before the last is by reference. The last
-					// parameter is not examined here; it is checked when the index is chosen.
+					// parameter is checked below and again when the index is chosen.
 					bool bin = true;
 					bool bbr = true;
 					// With one parameter this loop does not run, so bin and bbr are both true.
@@ -745,9 +745,9 @@ namespace FendaLin.Basic
 						else
 							bbr = false;
 					}
-					// A mix of by-ref and by-value parameters before the last one has no matching
-					// target type.
-					if (bin || bbr)
+					// A mix of by-ref and by-value parameters before the last one, or by-ref
+					// parameters followed by a by-value last one, has no matching target type.
+					if (bin || (bbr && pa[pn - 1].ParameterType.IsByRef))
 					{
 						Type[] types = new Type[pn];
 						System.Text.StringBuilder tcns = new System.Text.StringBuilder();

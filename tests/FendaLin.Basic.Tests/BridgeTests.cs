@@ -78,6 +78,10 @@ namespace FendaLin.Basic.Tests
             // Items takes no arguments; the array it returns takes the index.
             INetMember items = host.Validate(counter, "Items", Host.Get, new[] { i });
             Assert.Equal(20, host.Invoke(items, host.Box(new Counter()), Host.Get, host.Boxes(1)));
+            // A struct returned that way is not written back over the instance.
+            INetBox instance = host.Box(new Counter());
+            Assert.Equal(true, host.Invoke(host.Validate(counter, "Flags", Host.Get, new[] { i }), instance, Host.Get, host.Boxes(1)));
+            Assert.IsType<Counter>(instance.GetValueRaw());
 
             INetType list = host.Type("List`1[System.Int32]");
             INetMember first = host.Validate(list, "First", Host.Method, null);
@@ -149,6 +153,12 @@ namespace FendaLin.Basic.Tests
             Assert.Equal(true, i.InvokeMember(null, host.Context, "TryParse", Host.Static, ref args, new[] { "s" }, ref hint, ref ex).GetValueRaw());
             Assert.Equal(42, args[0].GetValueRaw());
             Assert.Null(ex);
+            // Early bound, named by-ref arguments go back to the arguments that named them.
+            args = host.Boxes(0, "43");
+            byrefs = 0;
+            host.Validate(i, "TryParse", Host.Static, new[] { i, s }, new[] { "result", "s" }).InvokeMember(null, Host.Static, ref args, ref byrefs, ref ex);
+            Assert.Equal(1, byrefs);
+            Assert.Equal(43, args[0].GetValueRaw());
 
             args = host.Boxes("x");
             hint = 0;

@@ -92,6 +92,7 @@ namespace FendaLin.Basic.Tests
     {
         public int Count { get; set; }
         public int[] Items { get; } = { 10, 20, 30 };
+        public System.Collections.Specialized.BitVector32 Flags { get; } = new System.Collections.Specialized.BitVector32(1);
         public event EventHandler<int> Changed;
 
         public static int Add(int a, int b = 10) => a + b;
