@@ -203,10 +203,15 @@ namespace FendaLin.Basic.VBNET
                 ProjectData.SetProjectError(ex);
                 ProjectData.ClearProjectError();
             }
-            var ret = Strings.Format(value, Style);
-            // This line is skipped if Strings.Format throws, because it is not in a finally block.
-            System.Globalization.CultureInfo.CurrentCulture = OldCul;
-            return ret;
+            try
+            {
+                return Strings.Format(value, Style);
+            }
+            finally
+            {
+                // Put back even when Strings.Format throws.
+                System.Globalization.CultureInfo.CurrentCulture = OldCul;
+            }
         }
 
         public static object Fix_(this object obj)

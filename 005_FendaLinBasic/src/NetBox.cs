@@ -61,13 +61,13 @@ namespace FendaLin.Basic
 		}
 
 		/// <summary>
-		/// Must agree with Equals: boxes holding equal values hash alike. A box holding null hashes
-		/// by identity.
+		/// Must agree with Equals: boxes holding equal values hash alike, and boxes holding null
+		/// all hash to 0.
 		/// </summary>
 		public override int GetHashCode ()
 		{
 			if ( value_ == null)
-				return base.GetHashCode ();
+				return 0;
 
 			return value_.GetHashCode ();
 		}
@@ -960,10 +960,10 @@ namespace FendaLin.Basic
 			return sb.ToString();
 		}
 
-		// Assumes COM exception has already been caught, otherwise box will be Exception.
+		// The COM exception may be the boxed exception or one of its inner exceptions.
 		public int GetCOMExceptionCode()
 		{
-			COMException exception = value_ as COMException;
+			COMException exception = GetCOMException();
 			if ( exception != null)
 				return exception.ErrorCode;
 

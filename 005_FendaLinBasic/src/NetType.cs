@@ -194,9 +194,9 @@ namespace FendaLin.Basic
 					type = typeof(Object);
 				else if ( type.IsArray )
 				{
-					type = type.GetElementType()!.BaseType!;
-					Type deprox = Deproxy(type, typemap);
-					if ( deprox != type )
+					Type element = type.GetElementType()!;
+					Type deprox = Deproxy(element, typemap);
+					if ( deprox != element )
 					{
 						// A rank-1 request goes through MakeArrayType() so the result is a vector
 						// type, not a multi-dimensional array of rank 1.
@@ -418,7 +418,7 @@ namespace FendaLin.Basic
 					Type n = t.IsArray ? t.GetElementType()! : t;
 					if ( n.BaseType == typeof(_TypeProxy) )
 					{
-						int index = int.Parse(t.Name.Substring("_TypeProxy".Length));
+						int index = int.Parse(n.Name.Substring("_TypeProxy".Length));
 						int vt = typemap_[index];
 						String vtname = factory_.GetComCallback().GetVTName(vt);
 						String newname = "$FendaLin(" + vtname + "=" + vt.ToString() + ")";
@@ -796,8 +796,9 @@ namespace FendaLin.Basic
 								retry_exception = e;
 								retry = true;
 							}
-							catch
+							catch (Exception e)
 							{
+								last_exception = e;
 							}
 
 							if ( false == retry )
@@ -1119,7 +1120,7 @@ namespace FendaLin.Basic
 		internal static bool RequiresParams(MemberInfo? mi, ParameterInfo[]? pis, bool extension)
 		{
 			int start = extension ? 1 : 0;
-			if ( pis == null || pis.Length < start )
+			if ( pis == null || pis.Length <= start )
 				return false;
 
 			if ( start == pis.Length && IsParamArray(mi!) )

@@ -182,9 +182,12 @@ namespace FendaLin.Basic
           targs = new Type[argtypes.Length];
           bool delegateconvert = false;
 
+          // A candidate with fewer parameters than argtypes is passed over.
+          if (match[i].GetParameters().Length < argtypes.Length)
+            continue;
+
           for (int j = 0; j < argtypes.Length; j++)
           {
-            // Assumes every candidate has at least as many parameters as argtypes.
             var ptype = match[i].GetParameters()[j].ParameterType;
             // A script _Delegate argument stands in for whatever delegate type the parameter
             // needs.
@@ -244,10 +247,10 @@ namespace FendaLin.Basic
                     object[] args,
                     System.Globalization.CultureInfo culture)
     {
-      // args must hold at least as many entries as params.
-      var argtypes = new Type[@params.Length];
+      // args may omit trailing optional params; CoerceTypes checks the count.
+      var argtypes = new Type[args.Length];
 
-      for (int i = 0; i < @params.Length; ++i)
+      for (int i = 0; i < args.Length; ++i)
       {
         if (args[i] != null)
           argtypes[i] = args[i].GetType();
@@ -259,6 +262,9 @@ namespace FendaLin.Basic
       int ii = 0;
       foreach (ParameterInfo param in @params)
       {
+        // Omitted optional parameters have no argument to coerce.
+        if (ii == args.Length)
+          break;
         args[ii] = CoerceArg(args[ii], param.ParameterType, culture);
         ++ii;
       }

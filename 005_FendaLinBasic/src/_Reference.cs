@@ -687,7 +687,7 @@ namespace FendaLin.Basic
 		private static string ToHex(byte[] bytes)
 		{
 			var result = new StringBuilder();
-			foreach (byte b in bytes)
+			foreach (byte b in bytes ?? Array.Empty<byte>())
 			{
 				result.Append(b.ToString("x2"));
 			}

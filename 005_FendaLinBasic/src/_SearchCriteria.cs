@@ -153,8 +153,7 @@ namespace FendaLin.Basic
           match = mi;
         }
       }
-      // Fallback pass treats every argument as Object; here the last member with a positive score
-      // wins, not the highest.
+      // Fallback pass treats every argument as Object; again the highest score wins.
       if ((match == null) && (generictypes_ == null))
       {
         // Try again with all delegates and object
@@ -165,7 +164,7 @@ namespace FendaLin.Basic
         foreach (MemberInfo mi in mis)
         {
           int score = Match_(mi, null, targs);
-          if (score > 0)
+          if (score > matchscore)
           {
             matchscore = score;
             match = mi;

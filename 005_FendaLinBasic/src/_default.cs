@@ -62,7 +62,7 @@ namespace FendaLin.Basic {
 		{
 		  // Hands back the underlying array itself, not a copy, when the target type accepts
 		  // object[].
-		  if ( values_.GetType().IsAssignableFrom(binder.Type) )
+		  if ( binder.Type.IsAssignableFrom(values_.GetType()) )
 		  {
 		     result = values_;
 		     return true;
@@ -297,6 +297,7 @@ internal class _ImportDefs
 		     if ( !aliases_.Contains(import) )
 		     {
 		       aliases_.Add(import);
+		       revaliases_ = null;  // flush
 		     }
 		  }
 		  else if ( ! Imps.Exists(value => string.Compare(value, import, /*ignore case*/true) == 0) )
@@ -348,7 +349,7 @@ internal class _ImportDefs
 			if (! String.IsNullOrEmpty(import) )
 			{
 			  if ( import.Length < name.Length
-			     && string.Compare(name.Substring(0, import.Length) + ".", import + ".", /*ignore case*/true) == 0)
+			     && string.Compare(name.Substring(0, import.Length + 1), import + ".", /*ignore case*/true) == 0)
 			  {
 			     fullname = name.Substring(import.Length+1);  // rest of name?
 			     if ( !String.IsNullOrEmpty(fullname) && fullname.Length < name2.Length 
@@ -479,7 +480,7 @@ internal class _LineMap
 
        // A position inside a line is one past its start and before the next start; the last entry
        // has no next start, so it is handled by the partition == upper branch below.
-       if (diff == 0 || ( diff > 0 && index < line_starts_[partition+1]) )
+       if (diff == 0 || ( diff > 0 && partition + 1 < line_starts_.Length && index < line_starts_[partition+1]) )
 	     {
 	        // Done
 	        line_hint_ = partition;    // Next hit might be on the same line!

@@ -158,7 +158,7 @@ namespace FendaLin.Basic
                         var errorNumber = int.Parse(errorNumberString);
                         var errorMessage = diagnostic.GetMessage();
 
-                        var filename = diagnostic.Location.SourceTree.FilePath;
+                        var filename = diagnostic.Location.SourceTree?.FilePath;
                         // This is -1 when the error lies in the auxiliary source, since that name
                         // is not in filenames.
                         var findex = Array.FindIndex(filenames, f => f == filename);

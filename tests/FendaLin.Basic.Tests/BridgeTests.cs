@@ -74,6 +74,10 @@ namespace FendaLin.Basic.Tests
             INetType counter = host.Type("Counter"), s = host.Type("String");
             INetMember named = host.Validate(counter, "Named", Host.Static, new[] { i, s }, new[] { "c" });
             Assert.Equal("1xz", host.Invoke(named, null, Host.Static, host.Boxes(1, "z")));
+            // With no typed match, the arguments are scored as Object, and the best score wins.
+            INetType sb = host.Type("StringBuilder"), obj = host.Type("Object");
+            Assert.Equal(host.Validate(sb, "", Host.Static, new[] { obj }).ParamterNetType(0).Name(),
+                host.Validate(sb, "", Host.Static, new[] { host.Type("TimeSpan") }).ParamterNetType(0).Name());
 
             // Items takes no arguments; the array it returns takes the index.
             INetMember items = host.Validate(counter, "Items", Host.Get, new[] { i });
@@ -143,6 +147,11 @@ namespace FendaLin.Basic.Tests
             host.Late(box, "Count", Host.SetAdd, 5);
             host.Late(box, "Count", Host.SetAdd, 5);
             Assert.Equal(10, ((Counter)box.GetValueRaw()).Count);
+            Assert.Throws<OverflowException>(() => host.Late(box, "Count", Host.Let, 1e20));
+            // An argument the default binding refuses is coerced, and the optional one left out.
+            args = host.Boxes(5L);
+            hint = 0;
+            Assert.Equal(15, counter.InvokeMember(null, host.Context, "Add", Host.Static, ref args, null, ref hint, ref ex).GetValueRaw());
 
             // Named arguments come last from the host; by-ref values go back in that order.
             args = host.Boxes(2.75, 1);
