@@ -248,9 +248,9 @@ namespace FendaLin.Basic
                     System.Globalization.CultureInfo culture)
     {
       // args may omit trailing optional params; CoerceTypes checks the count.
-      var argtypes = new Type[args.Length];
+      var argtypes = new Type[Math.Min(args.Length, @params.Length)];
 
-      for (int i = 0; i < args.Length; ++i)
+      for (int i = 0; i < argtypes.Length; ++i)
       {
         if (args[i] != null)
           argtypes[i] = args[i].GetType();
