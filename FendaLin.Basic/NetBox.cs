@@ -10,6 +10,7 @@ using Microsoft.VisualBasic;
 using System.Data;
 using System.Runtime.InteropServices;
 using FendaLin.Basic.VBNET;
+using static FendaLin.Basic._Constant;
 
 namespace FendaLin.Basic
 {
@@ -169,21 +170,21 @@ namespace FendaLin.Basic
 
 				switch ( VT)
 				{
-					case 0x100000 : resType = typeof(System.Boolean);		break;
-					case 0x100002 : resType = typeof(System.SByte);			break;
-					case 0x100003 : resType = typeof(System.Byte);			break;
-					case 0x100004 : resType = typeof(System.Int16);			break;
-					case 0x100005 : resType = typeof(System.UInt16);		break;
-					case 0x100008 : resType = typeof(System.Int32);			break;
-					case 0x100009 : resType = typeof(System.UInt32);		break;
-					case 0x100010 : resType = typeof(System.Int64);			break;
-					case 0x100011 : resType = typeof(System.UInt64);		break;
-					case 0x100200 : resType = typeof(System.Decimal);		break;
-					case 0x100020 : resType = typeof(System.Single);		break;
-					case 0x100040 : resType = typeof(System.Double);		break;
-					case 0x100100 : resType = typeof(System.DateTime);		break;
-					case 0x4200001 : resType = typeof(System.Char);	break;	// C# char.
-					case 0x200000 : resType = typeof(System.String);		break;
+					case WW_BOOL : resType = typeof(System.Boolean);		break;
+					case WW_INT8 : resType = typeof(System.SByte);			break;
+					case WW_UINT8 : resType = typeof(System.Byte);			break;
+					case WW_INT16 : resType = typeof(System.Int16);			break;
+					case WW_UINT16 : resType = typeof(System.UInt16);		break;
+					case WW_INT32 : resType = typeof(System.Int32);			break;
+					case WW_UINT32 : resType = typeof(System.UInt32);		break;
+					case WW_INT64 : resType = typeof(System.Int64);			break;
+					case WW_UINT64 : resType = typeof(System.UInt64);		break;
+					case WW_DEC : resType = typeof(System.Decimal);		break;
+					case WW_SNG : resType = typeof(System.Single);		break;
+					case WW_DBL : resType = typeof(System.Double);		break;
+					case WW_DAT : resType = typeof(System.DateTime);		break;
+					case WW_CHAR : resType = typeof(System.Char);	break;	// C# char.
+					case WW_STR : resType = typeof(System.String);		break;
 				}
 				if ( resType != null)
 				{
@@ -272,62 +273,62 @@ namespace FendaLin.Basic
 			object result = null;
 			switch ( Opnum)
 			{
-				case 0 : result = value_.Abs_();			break;
-				case 1 : result = value_.Asc_();			break;
-				case 2 : result = value_.AscW_();			break;
-				case 3 : result = value_.Atan_();			break;
-				case 4 : result = value_.CBool_();			break;
-				case 5 : result = value_.CByte_();			break;
-				case 6 : result = value_.Chr_();			break;
-				case 7 : result = value_.ChrW_();			break;
-				case 8 : result = value_.Cos_();			break;
-				case 9 : result = value_.CSByte_();			break;
-				case 10 : result = value_.CShort_();		break;
-				case 11 : result = value_.CUShort_();		break;
-				case 12 : result = value_.CInt_();			break;
-				case 13 : result = value_.CUInt_();			break;
-				case 14 : result = value_.CLng_();			break;
-				case 15 : result = value_.CULng_();			break;
-				case 16 : result = value_.CSng_();			break;
-				case 17 : result = value_.CDbl_();			break;
-				case 18 : result = value_.CDate_();			break;
-				case 19 : result = value_.CDec_();			break;
-				case 20 : result = value_.CChar_();			break;
-				case 21 : result = value_.CStr_();			break;
-				case 22 : result = value_.Exp_();			break;
-				case 23 : result = value_.Fix_();			break;
-				case 24 : result = value_.Hex_();			break;
-				case 25 : result = value_.Int_();			break;
-				case 26 : result = value_.IsArray_();		break;
-				case 27 : result = value_.IsDate_();		break;
-				case 28 : result = value_.IsDBNull_();		break;
-				case 29 : result = value_.IsError_();		break;
-				case 30 : result = value_.IsNothing_();		break;
-				case 31 : result = value_.IsNumeric_();		break;
-				case 32 : result = value_.IsReference_();	break;
-				case 33 : result = value_.LCase_();			break;
-				case 34 : result = value_.Len_();			break;
-				case 35 : result = value_.Log_();			break;
-				case 36 : result = value_.LTrim_();			break;
-				case 37 : result = value_.Neg_();			break;
-				case 38 : result = value_.Not_();			break;
-				case 39 : result = value_.Oct_();			break;
-				case 40 : result = value_.Pos_();			break;
-				case 41 : result = value_.RTrim_();			break;
-				case 42 : result = value_.Sgn_();			break;
-				case 43 : result = value_.Sin_();			break;
-				case 44 : result = value_.Space_();			break;
-				case 45 : result = value_.Sqrt_();			break;
-				case 46 : result = value_.Str_();			break;
-				case 47 : result = value_.StrReverse_();	break;
-				case 48 : result = value_.SystemTypeName_();break;
-				case 49 : result = value_.Tan_();			break;
-				case 50 : result = value_.Trim_();			break;
-				case 51 : result = value_.TypeName_();		break;
-				case 52 : result = value_.UCase_();			break;
-				case 53 : result = value_.Val_();			break;
-				case 54 : result = value_.VarType_();		break;
-				case 55 : result = value_.VBTypeName_();	break;
+				case WW_OPNUM_ABS : result = value_.Abs_();			break;
+				case WW_OPNUM_ASC : result = value_.Asc_();			break;
+				case WW_OPNUM_ASCW : result = value_.AscW_();			break;
+				case WW_OPNUM_ATN : result = value_.Atan_();			break;
+				case WW_OPNUM_CBOOL : result = value_.CBool_();			break;
+				case WW_OPNUM_CBYTE : result = value_.CByte_();			break;
+				case WW_OPNUM_CHR : result = value_.Chr_();			break;
+				case WW_OPNUM_CHRW : result = value_.ChrW_();			break;
+				case WW_OPNUM_COS : result = value_.Cos_();			break;
+				case WW_OPNUM_CSBYTE : result = value_.CSByte_();			break;
+				case WW_OPNUM_CSHORT : result = value_.CShort_();		break;
+				case WW_OPNUM_CUSHORT : result = value_.CUShort_();		break;
+				case WW_OPNUM_CINT : result = value_.CInt_();			break;
+				case WW_OPNUM_CUINT : result = value_.CUInt_();			break;
+				case WW_OPNUM_CLNG : result = value_.CLng_();			break;
+				case WW_OPNUM_CULNG : result = value_.CULng_();			break;
+				case WW_OPNUM_CSNG : result = value_.CSng_();			break;
+				case WW_OPNUM_CDBL : result = value_.CDbl_();			break;
+				case WW_OPNUM_CDATE : result = value_.CDate_();			break;
+				case WW_OPNUM_CDEC : result = value_.CDec_();			break;
+				case WW_OPNUM_CCHAR : result = value_.CChar_();			break;
+				case WW_OPNUM_CSTR : result = value_.CStr_();			break;
+				case WW_OPNUM_EXP : result = value_.Exp_();			break;
+				case WW_OPNUM_FIX : result = value_.Fix_();			break;
+				case WW_OPNUM_HEX : result = value_.Hex_();			break;
+				case WW_OPNUM_INT : result = value_.Int_();			break;
+				case WW_OPNUM_ISARRAY : result = value_.IsArray_();		break;
+				case WW_OPNUM_ISDATE : result = value_.IsDate_();		break;
+				case WW_OPNUM_ISDBNULL : result = value_.IsDBNull_();		break;
+				case WW_OPNUM_ISERROR : result = value_.IsError_();		break;
+				case WW_OPNUM_ISNOTHING : result = value_.IsNothing_();		break;
+				case WW_OPNUM_ISNUMERIC : result = value_.IsNumeric_();		break;
+				case WW_OPNUM_ISREFERENCE : result = value_.IsReference_();	break;
+				case WW_OPNUM_LCASE : result = value_.LCase_();			break;
+				case WW_OPNUM_LEN : result = value_.Len_();			break;
+				case WW_OPNUM_LOG : result = value_.Log_();			break;
+				case WW_OPNUM_LTRIM : result = value_.LTrim_();			break;
+				case WW_OPNUM_NEG : result = value_.Neg_();			break;
+				case WW_OPNUM_NOT : result = value_.Not_();			break;
+				case WW_OPNUM_OCT : result = value_.Oct_();			break;
+				case WW_OPNUM_POS : result = value_.Pos_();			break;
+				case WW_OPNUM_RTRIM : result = value_.RTrim_();			break;
+				case WW_OPNUM_SGN : result = value_.Sgn_();			break;
+				case WW_OPNUM_SIN : result = value_.Sin_();			break;
+				case WW_OPNUM_SPACE : result = value_.Space_();			break;
+				case WW_OPNUM_SQR : result = value_.Sqrt_();			break;
+				case WW_OPNUM_STR : result = value_.Str_();			break;
+				case WW_OPNUM_STRREVERSE : result = value_.StrReverse_();	break;
+				case WW_OPNUM_SYSTEMTYPENAME : result = value_.SystemTypeName_();break;
+				case WW_OPNUM_TAN : result = value_.Tan_();			break;
+				case WW_OPNUM_TRIM : result = value_.Trim_();			break;
+				case WW_OPNUM_TYPENAME : result = value_.TypeName_();		break;
+				case WW_OPNUM_UCASE : result = value_.UCase_();			break;
+				case WW_OPNUM_VAL : result = value_.Val_();			break;
+				case WW_OPNUM_VARTYPE : result = value_.VarType_();		break;
+				case WW_OPNUM_VBTYPENAME : result = value_.VBTypeName_();	break;
 				default:
 					throw new InvalidOperationException("Unknown monadic opnum.");
 			}
@@ -342,30 +343,30 @@ namespace FendaLin.Basic
 			object result = null;
 			switch ( Opnum)
 			{
-				case 0 : result = value_.Pow_(value);		break;
-				case 1 : result = value_.Mul_(value);		break;
-				case 2 : result = value_.Div_(value);		break;
-				case 3 : result = value_.IDv_(value);		break;
-				case 4 : result = value_.Mod_(value);		break;
-				case 5 : result = value_.Add_(value);		break;
-				case 6 : result = value_.Sub_(value);		break;
-				case 7 : result = value_.Shl_(value);		break;
-				case 8 : result = value_.Shr_(value);		break;
-				case 9 : result = value_.LT_(value);		break;
-				case 10 : result = value_.LE_(value);		break;
-				case 11 : result = value_.GT_(value);		break;
-				case 12 : result = value_.GE_(value);		break;
-				case 13 : result = value_.EQ_(value);		break;
-				case 14 : result = value_.NE_(value);		break;
-				case 15 : result = value_.And_(value);		break;
-				case 16 : result = value_.AndAlso_(value);	break;
-				case 17 : result = value_.Or_(value);		break;
-				case 18 : result = value_.OrElse_(value);	break;
-				case 19 : result = value_.Xor_(value);		break;
-				case 20 : result = value_.Cat_(value);		break;
-				case 21 : result = value_.Is_(value);		break;
-				case 22 : result = value_.IsNot_(value);	break;
-				case 23 : result = value_.Like_(value);		break;
+				case WW_OPNUM_POW : result = value_.Pow_(value);		break;
+				case WW_OPNUM_MUL : result = value_.Mul_(value);		break;
+				case WW_OPNUM_DIV : result = value_.Div_(value);		break;
+				case WW_OPNUM_IDV : result = value_.IDv_(value);		break;
+				case WW_OPNUM_MOD : result = value_.Mod_(value);		break;
+				case WW_OPNUM_ADD : result = value_.Add_(value);		break;
+				case WW_OPNUM_SUB : result = value_.Sub_(value);		break;
+				case WW_OPNUM_SHL : result = value_.Shl_(value);		break;
+				case WW_OPNUM_SHR : result = value_.Shr_(value);		break;
+				case WW_OPNUM_LT : result = value_.LT_(value);		break;
+				case WW_OPNUM_LE : result = value_.LE_(value);		break;
+				case WW_OPNUM_GT : result = value_.GT_(value);		break;
+				case WW_OPNUM_GE : result = value_.GE_(value);		break;
+				case WW_OPNUM_EQ : result = value_.EQ_(value);		break;
+				case WW_OPNUM_NE : result = value_.NE_(value);		break;
+				case WW_OPNUM_AND : result = value_.And_(value);		break;
+				case WW_OPNUM_ANDALSO : result = value_.AndAlso_(value);	break;
+				case WW_OPNUM_OR : result = value_.Or_(value);		break;
+				case WW_OPNUM_ORELSE : result = value_.OrElse_(value);	break;
+				case WW_OPNUM_XOR : result = value_.Xor_(value);		break;
+				case WW_OPNUM_CAT : result = value_.Cat_(value);		break;
+				case WW_OPNUM_IS : result = value_.Is_(value);		break;
+				case WW_OPNUM_ISNOT : result = value_.IsNot_(value);	break;
+				case WW_OPNUM_LIKE : result = value_.Like_(value);		break;
 				default :
 					throw new InvalidOperationException("Unknown dyadic opnum.");
 			}
@@ -382,17 +383,17 @@ namespace FendaLin.Basic
 
 			switch ( Opnum)
 			{
-				case 9 : result = value_.LT_(value);		break;
-				case 10 : result = value_.LE_(value);		break;
-				case 11 : result = value_.GT_(value);		break;
-				case 12 : result = value_.GE_(value);		break;
-				case 13 : result = value_.EQ_(value);		break;
-				case 14 : result = value_.NE_(value);		break;
-				case 16 : result = value_.AndAlso_(value);	break;
-				case 18 : result = value_.OrElse_(value);	break;
-				case 21 : result = value_.Is_(value);		break;
-				case 22 : result = value_.IsNot_(value);	break;
-				case 23 : result = value_.Like_(value);		break;
+				case WW_OPNUM_LT : result = value_.LT_(value);		break;
+				case WW_OPNUM_LE : result = value_.LE_(value);		break;
+				case WW_OPNUM_GT : result = value_.GT_(value);		break;
+				case WW_OPNUM_GE : result = value_.GE_(value);		break;
+				case WW_OPNUM_EQ : result = value_.EQ_(value);		break;
+				case WW_OPNUM_NE : result = value_.NE_(value);		break;
+				case WW_OPNUM_ANDALSO : result = value_.AndAlso_(value);	break;
+				case WW_OPNUM_ORELSE : result = value_.OrElse_(value);	break;
+				case WW_OPNUM_IS : result = value_.Is_(value);		break;
+				case WW_OPNUM_ISNOT : result = value_.IsNot_(value);	break;
+				case WW_OPNUM_LIKE : result = value_.Like_(value);		break;
 				default:
 					throw new InvalidOperationException("Unknown boolean opnum.");
 			}
@@ -411,15 +412,15 @@ namespace FendaLin.Basic
 			// Left side compound operators.
 			switch ( Opnum)
 			{
-				case 0 : value_ = value_.Add_(value);		break;
-				case 1 : value_ = value_.Sub_(value);		break;
-				case 2 : value_ = value_.Mul_(value);		break;
-				case 3 : value_ = value_.Div_(value);		break;
-				case 4 : value_ = value_.IDv_(value);		break;
-				case 5 : value_ = value_.Pow_(value);		break;
-				case 6 : value_ = value_.Shl_(value);		break;
-				case 7 : value_ = value_.Shr_(value);		break;
-				case 8 : value_ = value_.Cat_(value);		break;
+				case WW_OPNUM_ASSIGN_ADD : value_ = value_.Add_(value);		break;
+				case WW_OPNUM_ASSIGN_SUB : value_ = value_.Sub_(value);		break;
+				case WW_OPNUM_ASSIGN_MUL : value_ = value_.Mul_(value);		break;
+				case WW_OPNUM_ASSIGN_DIV : value_ = value_.Div_(value);		break;
+				case WW_OPNUM_ASSIGN_IDV : value_ = value_.IDv_(value);		break;
+				case WW_OPNUM_ASSIGN_POW : value_ = value_.Pow_(value);		break;
+				case WW_OPNUM_ASSIGN_SHL : value_ = value_.Shl_(value);		break;
+				case WW_OPNUM_ASSIGN_SHR : value_ = value_.Shr_(value);		break;
+				case WW_OPNUM_ASSIGN_CAT : value_ = value_.Cat_(value);		break;
 				default:
 					throw new InvalidOperationException("Unknown assign opnum.");
 			}

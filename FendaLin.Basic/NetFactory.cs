@@ -385,7 +385,7 @@ namespace FendaLin.Basic
 			}
 
 			Type[] argtypes = extension ? types.Skip(1).ToArray() : types;
-			var criteria = new _SearchCriteria(argtypes, null, extension, null, (InvokeKind & 0x200) != 0, false);
+			var criteria = new _SearchCriteria(argtypes, null, extension, null, (InvokeKind & _Constant.WW_StrictEnumInvokeKind) != 0, false);
 			MemberInfo? best = criteria.FindBest(definitions.Keys.ToArray()).Item1;
 			return best == null ? null : definitions[best];
 		}

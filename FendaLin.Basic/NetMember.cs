@@ -342,15 +342,16 @@ namespace FendaLin.Basic
 
       // 2 = vbLet
       bool settingValue = false;
-      // Only the low four bits pick the kind; 2 means assign, other bits such as 32 are flags.
-      if( (invokekind & 15) == 2)
+      // Only the low four bits pick the kind; 2 means assign, other bits such as
+      // WW_StaticInvokeKind are flags.
+      if( (invokekind & 15) == _Constant.WW_SetInvokeKind)
         settingValue = true;
 
       // Handle null's by throwing exceptions ourselves
       object instanceValue = null;
-      // Bit 32 marks a call with no instance; otherwise a missing instance fails here as a
+      // WW_StaticInvokeKind marks a call with no instance; otherwise a missing instance fails here as a
       // NullReferenceException before any reflection call.
-      if( !extension_ && (invokekind & 32) == 0)
+      if( !extension_ && (invokekind & _Constant.WW_StaticInvokeKind) == 0)
       {
         if(box!=null)
           instanceValue = box.GetValueRaw();

@@ -10,6 +10,7 @@ using System.Runtime.Loader;
 using FendaLin.Basic;
 using FendaLin.Basic.VBNET;
 using System.Runtime.CompilerServices;
+using static FendaLin.Basic._Constant;
 
 namespace FendaLin.Basic
 {
@@ -28,22 +29,22 @@ namespace FendaLin.Basic
 
 		static internal readonly Dictionary<Type,int> simpletypes_ = new Dictionary<Type,int>()
 		{
-			{ typeof(Boolean), 1048576 },
-			{ typeof(Byte), 1048579 },
-			{ typeof(SByte), 1048578 },
-			{ typeof(Int16), 1048580 },
-			{ typeof(UInt16), 1048581 },
-			{ typeof(Int32), 1048584 },
-			{ typeof(UInt32), 1048585 },
-			{ typeof(Int64), 1048592 },
-			{ typeof(UInt64), 1048593 },
-			{ typeof(Single), 1048608 },
-			{ typeof(Double), 1048640 },
-			{ typeof(Decimal), 1049088 },
-			{ typeof(DateTime), 1048832 },
-			{ typeof(Char), 69206017 },
-			{ typeof(String), 2097152 },
-			{ typeof(Object), 196083712 },
+			{ typeof(Boolean), WW_BOOL },
+			{ typeof(Byte), WW_UINT8 },
+			{ typeof(SByte), WW_INT8 },
+			{ typeof(Int16), WW_INT16 },
+			{ typeof(UInt16), WW_UINT16 },
+			{ typeof(Int32), WW_INT32 },
+			{ typeof(UInt32), WW_UINT32 },
+			{ typeof(Int64), WW_INT64 },
+			{ typeof(UInt64), WW_UINT64 },
+			{ typeof(Single), WW_SNG },
+			{ typeof(Double), WW_DBL },
+			{ typeof(Decimal), WW_DEC },
+			{ typeof(DateTime), WW_DAT },
+			{ typeof(Char), WW_CHAR },
+			{ typeof(String), WW_STR },
+			{ typeof(Object), WW_BOX },
 		};
 
 		Dictionary<Type,bool>[] isconvertablefromdict_ = new Dictionary<Type,bool>[] { new Dictionary<Type,bool>(), new Dictionary<Type,bool>() };
@@ -57,16 +58,16 @@ namespace FendaLin.Basic
 
 			if ( type_.IsEnum )
 			{
-				vt_				= 135266304; // enum
-				enumvt_			= 1048584;
+				vt_				= WW_NETENUMTYPE;
+				enumvt_			= WW_INT32;
 				simpletypes_.TryGetValue(type_.GetEnumUnderlyingType(), out enumvt_);
 			}
 			else if ( type_.IsValueType )
-				vt_				= 142606336; // struct
+				vt_				= WW_NETRECTYPE;
 			else if ( IsDelegate(type_) )
-				vt_				= 184549376; // delegate
+				vt_				= WW_NETDELEGATETYPE;
 			else
-				vt_				= 150994944; // class
+				vt_				= WW_NETOBJTYPE;
 
 			lookupname_		= lookupname;
 		}
@@ -82,7 +83,7 @@ namespace FendaLin.Basic
 		}
 
 		/// <summary>
-		/// Maps the interpreter's InvokeKind to reflection flags. Bit 32 selects a static member,
+		/// Maps the interpreter's InvokeKind to reflection flags. WW_StaticInvokeKind selects a static member,
 		/// or construction when the name is empty. The low four bits select method (0), get (1),
 		/// none (15) or set (anything else). MemberName is normalised from null to empty.
 		/// </summary>
@@ -93,7 +94,7 @@ namespace FendaLin.Basic
 
 			BindingFlags res;
 
-			if ( (InvokeKind & 32) != 0 )
+			if ( (InvokeKind & WW_StaticInvokeKind) != 0 )
 			{
 				// An empty MemberName means we are creating the object itself.
 				if ( String.IsNullOrEmpty(MemberName) )
@@ -108,10 +109,10 @@ namespace FendaLin.Basic
 			{
 				switch ( InvokeKind & 15 )
 				{
-				case 0:
+				case WW_MethodInvokeKind:
 					res |= BindingFlags.InvokeMethod;
 					break;
-				case 1:
+				case WW_GetInvokeKind:
 					res |= BindingFlags.InvokeMethod | BindingFlags.GetProperty | BindingFlags.GetField;
 					break;
 				case 15:
@@ -452,7 +453,7 @@ namespace FendaLin.Basic
 					}
 				}
 				else
-					nullablevt_ = vt_ == 196083712 ? 0 : vt_;
+					nullablevt_ = vt_ == WW_BOX ? 0 : vt_;
 			}
 		}
 
@@ -465,7 +466,7 @@ namespace FendaLin.Basic
 			if ( vt == vt_ )
 				return type_;
 
-			if ( vt == 99614721 )
+			if ( vt == WW_DELEGATE )
 				return typeof(_Delegate);
 
 			// Non array arg and the type is not proxied, so use the map.
@@ -506,9 +507,9 @@ namespace FendaLin.Basic
 
 		public void SetTypeDesc(int TypeDesc)
 		{
-			// Keeps the high bits of vt_ and replaces only the low 20 bits (mask 0xFFFFF) with the
+			// Keeps the high bits of vt_ and replaces only the low 20 bits (WW_TYPEDESC) with the
 			// supplied descriptor.
-			vt_ = ( vt_ & ~0xFFFFF ) | ( TypeDesc & 0xFFFFF );
+			vt_ = ( vt_ & ~WW_TYPEDESC ) | ( TypeDesc & WW_TYPEDESC );
 		}
 
 		public bool Createable()
@@ -524,14 +525,14 @@ namespace FendaLin.Basic
 		public INetBox InvokeMember(INetBox Box, INetContext Context, string MemberName, short InvokeKind, ref INetBox?[]? Args,
 			string?[] Names, ref int Hint, ref INetBox Ex)
 		{
-			// Dynamic objects switch to the optional late-bound path by setting bits 0x80 and
-			// 0x400, but only when the factory allows dynamic calls on this member.
-			if ( (InvokeKind & 0x100) != 0 && Box.GetValueRaw() is IDynamicMetaObjectProvider )
+			// Dynamic objects switch to the optional late-bound path by setting WW_SelfInvokeKind
+			// and WW_CallByNameInvokeKind, but only when the factory allows dynamic calls on this member.
+			if ( (InvokeKind & WW_LateInvokeKind) != 0 && Box.GetValueRaw() is IDynamicMetaObjectProvider )
 			{
 				if ( !factory_.IsDynamicAllowed(type_, MemberName) )
 					throw new System.Exception("Dynamic method call not allowed.");
 
-				InvokeKind |= 0x0080 | 0x0400;
+				InvokeKind |= WW_SelfInvokeKind | WW_CallByNameInvokeKind;
 			}
 
 			Object?[]? values = NetBox.Values(Args);
@@ -586,19 +587,19 @@ namespace FendaLin.Basic
 		private object? InvokeMember_(Object? Target, NetContext? Context, string? MemberName,
 			Int16 InvokeKind, ref Object?[]? values, String?[]? Names, ref int Hint)
 		{
-			// The optional path is late-bound through CallByName_. It is taken only when bit 1024
-			// is set; when bit 128 is clear, the mode bits are passed through untranslated.
-			bool optional = (InvokeKind & 1024) != 0;
-			bool optionalset = ( optional && (InvokeKind & 128) == 0 );
+			// The optional path is late-bound through CallByName_. It is taken only when
+			// WW_CallByNameInvokeKind is set; when WW_SelfInvokeKind is clear, the mode bits are passed through untranslated.
+			bool optional = (InvokeKind & WW_CallByNameInvokeKind) != 0;
+			bool optionalset = ( optional && (InvokeKind & WW_SelfInvokeKind) == 0 );
 
 			// Compound assignment: a kind above 2 in the low four bits is an operator. The member
 			// is read with kind 1, the operator is applied to values[0], and the member is written
 			// back with kind 2.
-			if ( false == optionalset && (InvokeKind & 15) > 2 )
+			if ( false == optionalset && (InvokeKind & 15) > WW_SetInvokeKind )
 			{
 				// Operator assignment: get the current value, apply the operator
 				// and let the result.
-				Int16 kind = (Int16)((InvokeKind & 0xFFF0) | 1);
+				Int16 kind = (Int16)((InvokeKind & 0xFFF0) | WW_GetInvokeKind);
 				// The get call receives every argument except values[0], which holds the
 				// right-hand operand. With values {5, i, j}, the read uses {i, j}.
 				Object?[]? args1 = new Object[0];
@@ -613,7 +614,7 @@ namespace FendaLin.Basic
 				Utility.SetOp_(InvokeKind & 15, ref o, values[0]);
 				values[0] = o;
 				// From here the call proceeds as a plain let with the combined value in values[0].
-				InvokeKind = (Int16)((InvokeKind & 0xFFF0) | 2);
+				InvokeKind = (Int16)((InvokeKind & 0xFFF0) | WW_SetInvokeKind);
 			}
 
 			Exception? last_exception = null;
@@ -630,13 +631,13 @@ namespace FendaLin.Basic
 					{
 						switch ( InvokeKind & 15 )
 						{
-						case 0:
+						case WW_MethodInvokeKind:
 							mode = 1; // method
 							break;
-						case 1:
+						case WW_GetInvokeKind:
 							mode = 2; // get
 							break;
-						case 2:
+						case WW_SetInvokeKind:
 							mode = 4; // let
 							break;
 						default:
@@ -667,10 +668,10 @@ namespace FendaLin.Basic
 						t = coclass;
 				}
 
-				if ( (InvokeKind & 32) == 0 && Target == null )
+				if ( (InvokeKind & WW_StaticInvokeKind) == 0 && Target == null )
 					throw new NullReferenceException();
 
-				if ( (InvokeKind & 2048) != 0 && false == t.IsEnum && t.GetField(MemberName!) == null )
+				if ( (InvokeKind & WW_SimpleInvokeKind) != 0 && false == t.IsEnum && t.GetField(MemberName!) == null )
 					throw new Exception("Not a constant type.");
 
 				Array? targetarray = null;
@@ -936,7 +937,7 @@ namespace FendaLin.Basic
 
 				if ( targetarray != null )
 				{
-					bool setter = ( InvokeKind & 15 ) == 2;
+					bool setter = ( InvokeKind & 15 ) == WW_SetInvokeKind;
 					// Indexing needs at least one index. For a set, the last value is the assigned
 					// value, so a single value gives no index.
 					if ( values == null || ( setter && values.Length == 1 ) )
@@ -978,7 +979,7 @@ namespace FendaLin.Basic
 					if ( Hint == 0 || Hint == int.MaxValue )
 					{
 						// Try extension methods, except for creation and dynamic calls.
-						if ( (InvokeKind & 32) == 0 && (InvokeKind & 256) == 0 )
+						if ( (InvokeKind & WW_StaticInvokeKind) == 0 && (InvokeKind & WW_LateInvokeKind) == 0 )
 						{
 							// Null arguments are typed as Object for the extension-method search,
 							// because their runtime type is unknown.
@@ -1002,7 +1003,7 @@ namespace FendaLin.Basic
 
 							MethodInfo? xm = null;
 
-							if ( false == factory_.IsSpecial(1) )
+							if ( false == factory_.IsSpecial(FeatureSpecial9_bit) )
 							{
 								MemberInfo[] xms = Context.GetExtensionMethods(t, MemberName!).ToArray();
 								xm = (MethodInfo?)(criteria.FindBest(xms).Item1);
@@ -1075,7 +1076,7 @@ namespace FendaLin.Basic
 		{
 			if ( mi == null )
 				return false;
-			if ( (InvokeKind & 0x7000) == 0 )
+			if ( (InvokeKind & WW_ParamMaskInvokeKind) == WW_NonParamInvokeKind )
 				return true;
 
 			ParameterInfo[]? pis = null;
@@ -1097,15 +1098,15 @@ namespace FendaLin.Basic
 				break;
 			}
 
-			switch ( InvokeKind & 0x7000 )
+			switch ( InvokeKind & WW_ParamMaskInvokeKind )
 			{
-			case 0x4000:
+			case WW_NoParamInvokeKind:
 				return ( false == HasParams(mi, pis, extension) );
-			case 0x5000:
+			case WW_AnyParamInvokeKind:
 				return HasParams(mi, pis, extension);
-			case 0x6000:
+			case WW_RequireParamInvokeKind:
 				return RequiresParams(mi, pis, extension);
-			case 0x7000:
+			case WW_DictionaryParamInvokeKind:
 				return HasParams(mi, pis, extension);
 			}
 			return false;
@@ -1153,15 +1154,15 @@ namespace FendaLin.Basic
 
 			bool checkparams = false;
 
-			switch ( InvokeKind & 0x7000 )
+			switch ( InvokeKind & WW_ParamMaskInvokeKind )
 			{
-			case 0x5000:
+			case WW_AnyParamInvokeKind:
 				checkparams = true;
 				break;
-			case 0x6000:
+			case WW_RequireParamInvokeKind:
 				checkparams = true;
 				break;
-			case 0x7000:
+			case WW_DictionaryParamInvokeKind:
 				checkparams = true;
 				break;
 			}
@@ -1214,7 +1215,7 @@ namespace FendaLin.Basic
 				int bti = MemberName!.IndexOf('`');
 				if ( bti != -1 )
 				{
-					MemberInfo[] mis = GetMember(type_, MemberName!, ((InvokeKind & 32) != 0));
+					MemberInfo[] mis = GetMember(type_, MemberName!, ((InvokeKind & WW_StaticInvokeKind) != 0));
 					if ( mis.Length != 0 )
 					{
 						MemberName = MemberName!.Substring(0, bti);
@@ -1252,7 +1253,7 @@ namespace FendaLin.Basic
 					var xm = ((NetContext)Context).GetExtensionMethods(t, MemberName!);
 					if ( xm.Count > 0 )
 					{
-						bool hidevb6 = (InvokeKind & 512) != 0;
+						bool hidevb6 = (InvokeKind & WW_StrictEnumInvokeKind) != 0;
 						var criteria = new _SearchCriteria(paramtypes, generictypes, true, Names, hidevb6, checkparams);
 						MemberInfo[] xms = xm.ToArray();
 						best_extension = criteria.FindBest(xms);
@@ -1265,7 +1266,7 @@ namespace FendaLin.Basic
 
 				result = Validate(best_extension, t, MemberName!, bf, paramtypes, generictypes, Names, InvokeKind, ref LateBound);
 
-				if ( factory_.IsSpecial(1) && Context != null && ((InvokeKind & 32) == 0) && (InvokeKind & 256) == 0 )
+				if ( factory_.IsSpecial(FeatureSpecial9_bit) && Context != null && ((InvokeKind & WW_StaticInvokeKind) == 0) && (InvokeKind & WW_LateInvokeKind) == 0 )
 				{
 					var xminfo = ((NetContext)Context).GetExtensionMethod(deproxiedtype_, MemberName!, paramtypes, InvokeKind);
 					if ( xminfo != null )
@@ -1299,24 +1300,24 @@ namespace FendaLin.Basic
 			bool restrict	= false;
 			bool mustcheck	= false;
 
-			switch ( InvokeKind & 0x7000 )
+			switch ( InvokeKind & WW_ParamMaskInvokeKind )
 			{
-			case 0x1000:
+			case WW_CheckParamInvokeKind:
 				nocheck = true;
 				break;
-			case 0x5000:
+			case WW_AnyParamInvokeKind:
 				restrict	= true;
 				mustcheck	= true;
 				break;
-			case 0x6000:
+			case WW_RequireParamInvokeKind:
 				restrict	= true;
 				break;
-			case 0x7000:
+			case WW_DictionaryParamInvokeKind:
 				restrict	= true;
 				break;
 			}
 
-			bool hidevb6 = (InvokeKind & 512) != 0;
+			bool hidevb6 = (InvokeKind & WW_StrictEnumInvokeKind) != 0;
 			_SearchCriteria criteria = new _SearchCriteria(argtypes, generictypes, false, Names, hidevb6, restrict);
 
 			bool anypossible = false;
@@ -1418,7 +1419,7 @@ namespace FendaLin.Basic
 			}
 
 			// Candidates with this name existed but none fitted, which is reported as an argument
-			// error unless checking is disabled by kind 0x1000.
+			// error unless checking is disabled by WW_CheckParamInvokeKind.
 			if ( anypossible && false == nocheck )
 				throw new ArgumentException("Wrong number of parameters or a parameter type mismatch.");
 
@@ -1494,14 +1495,14 @@ namespace FendaLin.Basic
 			if ( tt == deproxiedtype_ )
 				return Box;
 			// A ComProxy cast to a class yields the object it wraps.
-			if ( vt_ == 150994944 ) // class
+			if ( vt_ == WW_NETOBJTYPE )
 			{
 				if ( res is ComProxy cp )
 					return factory_.CreateBox(cp.MacroObj());
 			}
 			switch ( castop )
 			{
-			case 0: // implicit
+			case WW_CAST_CTYPE: // implicit
 				Type? type = NullableType;
 				if ( type == null )
 					type = deproxiedtype_;
@@ -1541,9 +1542,9 @@ namespace FendaLin.Basic
 					return factory_.CreateBox(res);
 				}
 				return factory_.CreateBox(factory_.Cast(res, type, typemap_, tt, true));
-			case 1: // explicit
+			case WW_CAST_DIRECT: // explicit
 				return factory_.CreateBox(factory_.Cast(res, deproxiedtype_, typemap_, tt, true));
-			case 2: // try
+			case WW_CAST_TRY: // try
 				return factory_.CreateBox(factory_.Cast(res, deproxiedtype_, typemap_, tt, false));
 			}
 
@@ -1839,13 +1840,13 @@ namespace FendaLin.Basic
 			string? opname = null;
 			switch ( Opnum )
 			{
-			case 40:
+			case WW_OPNUM_POS:
 				opname = "op_UnaryPlus";
 				break;
-			case 37:
+			case WW_OPNUM_NEG:
 				opname = "op_UnaryNegation";
 				break;
-			case 38:
+			case WW_OPNUM_NOT:
 				opname = "op_OnesComplement";
 				break;
 			default:
@@ -1888,64 +1889,64 @@ namespace FendaLin.Basic
 			string? opname = null;
 			switch ( Opnum )
 			{
-			case 0:
+			case WW_OPNUM_POW:
 				opname = "op_Exponent";
 				break;
-			case 1:
+			case WW_OPNUM_MUL:
 				opname = "op_Multiply";
 				break;
-			case 2:
+			case WW_OPNUM_DIV:
 				opname = "op_Division";
 				break;
-			case 3:
+			case WW_OPNUM_IDV:
 				opname = "op_IntegerDivision";
 				break;
-			case 4:
+			case WW_OPNUM_MOD:
 				opname = "op_Modulus";
 				break;
-			case 5:
+			case WW_OPNUM_ADD:
 				opname = "op_Addition";
 				break;
-			case 6:
+			case WW_OPNUM_SUB:
 				opname = "op_Subtraction";
 				break;
-			case 7:
+			case WW_OPNUM_SHL:
 				opname = "op_LeftShift";
 				break;
-			case 8:
+			case WW_OPNUM_SHR:
 				opname = "op_RightShift";
 				break;
-			case 9:
+			case WW_OPNUM_LT:
 				opname = "op_LessThan";
 				break;
-			case 10:
+			case WW_OPNUM_LE:
 				opname = "op_LessThanOrEqual";
 				break;
-			case 11:
+			case WW_OPNUM_GT:
 				opname = "op_GreaterThan";
 				break;
-			case 12:
+			case WW_OPNUM_GE:
 				opname = "op_GreaterThanOrEqual";
 				break;
-			case 13:
+			case WW_OPNUM_EQ:
 				opname = "op_Equality";
 				break;
-			case 14:
+			case WW_OPNUM_NE:
 				opname = "op_Inequality";
 				break;
-			case 15:
+			case WW_OPNUM_AND:
 				opname = "op_BitwiseAnd";
 				break;
-			case 17:
+			case WW_OPNUM_OR:
 				opname = "op_BitwiseOr";
 				break;
-			case 19:
+			case WW_OPNUM_XOR:
 				opname = "op_ExclusiveOr";
 				break;
-			case 20:
+			case WW_OPNUM_CAT:
 				opname = "op_Concatenate";
 				break;
-			case 23:
+			case WW_OPNUM_LIKE:
 				opname = "op_Like";
 				break;
 			default:

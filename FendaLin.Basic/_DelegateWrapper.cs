@@ -195,7 +195,7 @@ namespace FendaLin.Basic
       } catch(COMException ex) {
         // Ignore exceptions in event handler due to backup calls to
         // event when container objects get disconnected
-        if (!isanevent_ && ex.ErrorCode != -2146818086/*NetFactory.VBAIsDead*/)
+        if (!isanevent_ && ex.ErrorCode != NetFactory.VBAIsDead)
           throw;
       } catch(Exception) {
         // Ignore exceptions in event handlers too

@@ -253,7 +253,7 @@ namespace FendaLin.Basic
 			{
 				// Events swallow every COM error. Other calls swallow only this one HRESULT and
 				// return null.
-				if (!this.isanevent_ && ex.ErrorCode != -2146818086)
+				if (!this.isanevent_ && ex.ErrorCode != NetFactory.VBAIsDead)
 				{
 					throw;
 				}
