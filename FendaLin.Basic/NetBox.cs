@@ -97,8 +97,7 @@ namespace FendaLin.Basic
 			if ( boxes == null || boxes.Length == 0)
 				return null;
 			
-			object[] values = null;
-			values = new object[boxes.Length];
+			object[] values = new object[boxes.Length];
 			for ( int i = 0 ; i < boxes.Length ; i++)
 				values[i] = Value(boxes[i]);	// Write to array
 			return values;
@@ -432,7 +431,7 @@ namespace FendaLin.Basic
 			if ( value_ == null)
 				return "Nothing";
 			else if ( IsComObject())
-				return ((object) value_.TypeName_()).ToString();
+				return value_.TypeName_().ToString();
 			
 			return ToString();
 		}
@@ -771,7 +770,7 @@ namespace FendaLin.Basic
 		{
 			Array array_ = value_ as Array;
 			if ( array_ != null)
-				return (Array) array_;
+				return array_;
 
 			return (Array) Convert.ChangeType(value_, typeof(Array));
 		}

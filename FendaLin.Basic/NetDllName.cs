@@ -172,8 +172,7 @@ namespace FendaLin.Basic
             memoryonly_ = memoryonly;
             codeid_ = codeid;
             
-            var codeversion = "";
-            codeversion = "40";
+            var codeversion = "40";
 
             // Name does not depend on compile date, but on full project name
             if (!string.IsNullOrEmpty(projectname_))

@@ -103,7 +103,6 @@ namespace FendaLin.Basic
         // Map VB argument names to positions (they can be different for each named instance)
         // The result can be applied to any method because it is Type independant.
 
-        param2arg_ = new int[0]; // Just here in case new[] throws an exception.
         // Entry i gives the argument index for parameter i, or -1 if none. Unnamed arguments keep
         // their positions and named ones follow them: with unnamed_=1 and names {"b"}, a parameter
         // called b maps to argument 1.
@@ -207,7 +206,7 @@ namespace FendaLin.Basic
       if(memberinfo2_.MemberType==MemberTypes.Property)
       {
         PropertyInfo pi = (System.Reflection.PropertyInfo)memberinfo2_;
-        settingallowed_ = ((PropertyInfo)pi).GetSetMethod()!=null; 
+        settingallowed_ = pi.GetSetMethod()!=null;
       }
     }
 
@@ -316,23 +315,21 @@ namespace FendaLin.Basic
     public object InvokeMember_(NetBox box, short invokekind, ref object[] Values, ref int ByRefs)
     {
       // Map function arguments to parameters if any are named. Do backwards since we create a new array.
-      object[] things = null;
+      object[] mappedValues = null;
       int valueslen = Values==null ? 0 : Values.Length;
       if(param2arg_ != null)
       {
-        // Keeps a non-null array in place if the allocation that follows throws.
-        things = new object[0]; // In case we throw later.
-        things = new object[param2arg_.Length];
+        mappedValues = new object[param2arg_.Length];
         for(int ix=0;ix<param2arg_.Length;ix++)
         {
           int arg = param2arg_[ix];
           if(arg==-1)
-            things[ix]=Type.Missing;
+            mappedValues[ix]=Type.Missing;
           else
-            things[ix] = Values[arg];
+            mappedValues[ix] = Values[arg];
         }
 
-        Values = things;
+        Values = mappedValues;
       }
 
       ByRefs = 0;
@@ -624,15 +621,15 @@ namespace FendaLin.Basic
       {
         // Sized to the caller's original argument count, so arguments that were filled in for
         // missing parameters are dropped on the way back.
-        things = new object[valueslen];
+        mappedValues = new object[valueslen];
         for(int ix=0;ix<param2arg_.Length;ix++)
         {
           int arg = param2arg_[ix];
           if(arg!=-1)
-            things[arg] = Values[ix];
+            mappedValues[arg] = Values[ix];
         }
 
-        Values = things;
+        Values = mappedValues;
       }
 
       // A function or getter. (Not a setter or void function.)

@@ -552,7 +552,7 @@ namespace FendaLin.Basic
 			{
 				// Exceptions are returned through Ex rather than thrown, so the result box then
 				// holds null.
-				Ex = factory_.CreateBox((object)e);
+				Ex = factory_.CreateBox(e);
 			}
 
 			return factory_.CreateBox(res);
@@ -1480,7 +1480,7 @@ namespace FendaLin.Basic
 			if ( false == factory_.IsTypeAllowed(type_) )
 				throw new Exception("Type " + type_.FullName + " is not allowed.");
 
-			return factory_.CreateBox((object)deproxiedtype_);
+			return factory_.CreateBox(deproxiedtype_);
 		}
 
 		public INetBox? BoxCast(INetBox Box, short castop)
@@ -1534,7 +1534,7 @@ namespace FendaLin.Basic
 				if ( type.IsValueType )
 				{
 					if ( type == typeof(IntPtr) )
-						res = new IntPtr((long)Utility.CLng_(res));
+						res = new IntPtr(Utility.CLng_(res));
 					else if ( type == typeof(UIntPtr) )
 						res = new UIntPtr(Utility.CULng_(res));
 					else
@@ -1554,8 +1554,7 @@ namespace FendaLin.Basic
 		public void RedimArray(INetBox Box, int[] Lengths)
 		{
 			object? oldarray = NetBox.Value(Box);
-			Array? arr = null;
-			arr = Array.CreateInstance(deproxiedtype_, Lengths);
+			Array? arr = Array.CreateInstance(deproxiedtype_, Lengths);
 
 			if ( oldarray != null )
 			{
@@ -1605,7 +1604,7 @@ namespace FendaLin.Basic
 			if ( Box == null )
 			{
 				table = new Dictionary<_DelegateTarget,_DelegateWrapper>();
-				Box = factory_.CreateBox((object)table);
+				Box = factory_.CreateBox(table);
 			}
 			else
 				table = (Dictionary<_DelegateTarget,_DelegateWrapper>?)NetBox.Value(Box);
@@ -1619,7 +1618,7 @@ namespace FendaLin.Basic
 				table.Add(target, wrapper);
 			}
 
-			return factory_.CreateBox((object)wrapper);
+			return factory_.CreateBox(wrapper);
 		}
 
 		public INetType CreateArrayType(int Rank)
@@ -1664,7 +1663,7 @@ namespace FendaLin.Basic
 			if ( ei != null && false == factory_.IsMemberAllowed(type_, ei) )
 				throw new Exception("Event not allowed");
 
-			return factory_.CreateBox((object?)ei);
+			return factory_.CreateBox(ei);
 		}
 
 		public bool IsInterface()

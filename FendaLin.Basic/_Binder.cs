@@ -178,8 +178,7 @@ namespace FendaLin.Basic
         // See if we can to it with delegates first
         for (int i = 0; i < match.Length; i++)
         {
-          Type[] targs = null;
-          targs = new Type[argtypes.Length];
+          Type[] targs = new Type[argtypes.Length];
           bool delegateconvert = false;
 
           // A candidate with fewer parameters than argtypes is passed over.

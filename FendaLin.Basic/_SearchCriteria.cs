@@ -157,8 +157,7 @@ namespace FendaLin.Basic
       if ((match == null) && (generictypes_ == null))
       {
         // Try again with all delegates and object
-        Type[] targs = null;
-        targs = new Type[argtypes.Length];
+        Type[] targs = new Type[argtypes.Length];
         for (int i = 0; i < targs.Length; i++)
           targs[i] = typeof(object);
         foreach (MemberInfo mi in mis)
@@ -374,10 +373,8 @@ namespace FendaLin.Basic
           return 0;
       }
 
-      Type[] argtypes_ = null;
-      Type[] ptypes_ = null;
-      argtypes_ = new Type[argtypes.Length];
-      ptypes_ = new Type[argtypes_.Length];
+      Type[] argtypes_ = new Type[argtypes.Length];
+      Type[] ptypes_ = new Type[argtypes_.Length];
       int nmatch = Math.Min(argtypes_.Length, nparms);
       for (int i = 0; i < nmatch; ++i)
       {

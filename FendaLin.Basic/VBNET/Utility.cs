@@ -32,17 +32,15 @@ namespace FendaLin.Basic.VBNET
             var targetType = typeof(Strings);
             var targetMemberName = "Asc";
             var arguments = new object[1] { obj };
-            var argCopyOut = arguments;
-            var argShouldCopyProt = new bool[1] { true };
-            var argShouldCopyOut = argShouldCopyProt;
+            var copyBack = new bool[1] { true };
             // The call is resolved late-bound against Strings so the runtime picks the Asc
             // overload that fits the argument's actual type. The copy-back flag array lets the
             // binder mark the argument as written back.
-            var result = Microsoft.VisualBasic.CompilerServices.NewLateBinding.LateGet(null, targetType, targetMemberName, arguments, null, null, argShouldCopyProt);
+            var result = Microsoft.VisualBasic.CompilerServices.NewLateBinding.LateGet(null, targetType, targetMemberName, arguments, null, null, copyBack);
             // Any write-back only updates the local parameter, so the caller's variable is left as
             // it was and only the returned result matters.
-            if (argShouldCopyOut[0]) {
-                obj = argCopyOut[0];
+            if (copyBack[0]) {
+                obj = arguments[0];
             }
             return result;
         }
@@ -52,14 +50,12 @@ namespace FendaLin.Basic.VBNET
             var targetType = typeof(Strings);
             var targetMemberName = "AscW";
             var arguments = new object[1] { obj };
-            var argCopyOut = arguments;
-            var argShouldCopyProt = new bool[1] { true };
-            var argShouldCopyOut = argShouldCopyProt;
+            var copyBack = new bool[1] { true };
             // Resolved late-bound for the same reason as Asc_, so the AscW overload is picked from
             // the argument's runtime type.
-            var result = Microsoft.VisualBasic.CompilerServices.NewLateBinding.LateGet(null, targetType, targetMemberName, arguments, null, null, argShouldCopyProt);
-            if (argShouldCopyOut[0]) {
-                obj = argCopyOut[0];
+            var result = Microsoft.VisualBasic.CompilerServices.NewLateBinding.LateGet(null, targetType, targetMemberName, arguments, null, null, copyBack);
+            if (copyBack[0]) {
+                obj = arguments[0];
             }
             return result;
         }
@@ -275,14 +271,12 @@ namespace FendaLin.Basic.VBNET
             var targetType = typeof(Strings);
             var targetMemberName = "LCase";
             var arguments = new object[1] { obj };
-            var argCopyOut = arguments;
-            var argShouldCopyProt = new bool[1] { true };
-            var argShouldCopyOut = argShouldCopyProt;
+            var copyBack = new bool[1] { true };
             // Resolved late-bound like Asc_, so LCase picks the overload that fits the argument's
             // runtime type.
-            var result = Microsoft.VisualBasic.CompilerServices.NewLateBinding.LateGet(null, targetType, targetMemberName, arguments, null, null, argShouldCopyProt);
-            if (argShouldCopyOut[0]) {
-                obj = argCopyOut[0];
+            var result = Microsoft.VisualBasic.CompilerServices.NewLateBinding.LateGet(null, targetType, targetMemberName, arguments, null, null, copyBack);
+            if (copyBack[0]) {
+                obj = arguments[0];
             }
             return result;
         }
@@ -407,14 +401,12 @@ namespace FendaLin.Basic.VBNET
             var targetType = typeof(Strings);
             var targetMemberName = "UCase";
             var arguments = new object[1] { obj };
-            var argCopyOut = arguments;
-            var argShouldCopyProt = new bool[1] { true };
-            var argShouldCopyOut = argShouldCopyProt;
+            var copyBack = new bool[1] { true };
             // Resolved late-bound like Asc_, so UCase picks the overload that fits the argument's
             // runtime type.
-            var result = Microsoft.VisualBasic.CompilerServices.NewLateBinding.LateGet(null, targetType, targetMemberName, arguments, null, null, argShouldCopyProt);
-            if (argShouldCopyOut[0]) {
-                obj = argCopyOut[0];
+            var result = Microsoft.VisualBasic.CompilerServices.NewLateBinding.LateGet(null, targetType, targetMemberName, arguments, null, null, copyBack);
+            if (copyBack[0]) {
+                obj = arguments[0];
             }
             return result;
         }
