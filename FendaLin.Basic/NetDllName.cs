@@ -298,11 +298,11 @@ namespace FendaLin.Basic
             GatherExtensions(FileNames, additional_references);
 
             var template = GetTemplate(fendalinbasicaux, "ModuleInfoLookup");
-            string ModuleInfoLookup3 = "";
+            string moduleInfoLookup = "";
 
             for (int macro_ndx = 0; macro_ndx < filecount; macro_ndx++)
             {
-                ModuleInfoLookup3 += template.Replace("{{Index}}", macro_ndx.ToString())
+                moduleInfoLookup += template.Replace("{{Index}}", macro_ndx.ToString())
                                              .Replace("{{Namespace}}", Namespaces[macro_ndx]);
 
                 var blk_ext = "";
@@ -348,7 +348,7 @@ namespace FendaLin.Basic
             fendalinbasicaux = fendalinbasicaux.Replace("'{{ExtensionsTerminate}}\r\n", blk2);
 
             // Add the ModuleInfoLookup
-            fendalinbasicaux = ReplaceTemplate(fendalinbasicaux, "ModuleInfoLookup", ModuleInfoLookup3);
+            fendalinbasicaux = ReplaceTemplate(fendalinbasicaux, "ModuleInfoLookup", moduleInfoLookup);
 
             // Add the debug flag
             fendalinbasicaux = fendalinbasicaux.Replace("{{Debug}}", debug_.ToString());
@@ -571,10 +571,10 @@ namespace FendaLin.Basic
         private static object CallDll(Assembly assemb, string libname, string name, object[] args)
         {
             var Flags = BindingFlags.IgnoreCase | BindingFlags.Static | BindingFlags.Public | BindingFlags.InvokeMethod;
-            var mything = assemb.GetType(libname + ".__zFendaLinBasicAux");
-            if (mything == null)
+            var auxType = assemb.GetType(libname + ".__zFendaLinBasicAux");
+            if (auxType == null)
                 return null;
-            return mything.GetMethod(name, Flags)
+            return auxType.GetMethod(name, Flags)
                           .Invoke(null, args);   // Value, Args
         }
 

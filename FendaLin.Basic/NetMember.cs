@@ -47,13 +47,13 @@ namespace FendaLin.Basic
     /// Create a NetMember from a NetMethod/Constructor.
     /// </summary>
     /// <param name="factory">The NetFactory.</param>
-    /// <param name="type2">The type these methods are in (the method may come from another class, like an extension method).</param>
+    /// <param name="type">The type these methods are in (the method may come from another class, like an extension method).</param>
     /// <param name="typemap">A type map (for use for builtins, otherwise null).</param>
     /// <param name="memberinfo2">The method/constructor.</param>
     /// <param name="extension">True if the first argument is the "this" of an extension method.</param>
     /// <param name="unnamed">The number of unnamed arguments (typically zero).</param>
     /// <param name="names">The names of the arguments (or null).</param>
-    internal NetMember(NetFactory factory, Type type2, int[] typemap, MemberInfo memberinfo2, bool extension, int unnamed, string[] names)
+    internal NetMember(NetFactory factory, Type type, int[] typemap, MemberInfo memberinfo2, bool extension, int unnamed, string[] names)
     {
       factory_ = factory;
       memberinfo2_ = memberinfo2;
@@ -69,7 +69,7 @@ namespace FendaLin.Basic
       Type resulttype = null; // Set later
 
       // The check comes before any parsing, so a disallowed member never produces an object.
-      if(!factory_.IsMemberAllowed(type2, memberinfo2))
+      if(!factory_.IsMemberAllowed(type, memberinfo2))
       {
         if(memberinfo2.MemberType==MemberTypes.Constructor)
           throw new Exception("New not allowed.");

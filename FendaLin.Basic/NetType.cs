@@ -155,8 +155,7 @@ namespace FendaLin.Basic
 
 					if ( found )
 					{
-						var nn = info.GetGenericMethodDefinition();
-						memberinfo = nn.MakeGenericMethod(types);
+						memberinfo = info.GetGenericMethodDefinition().MakeGenericMethod(types);
 					}
 				}
 				else
@@ -1212,13 +1211,13 @@ namespace FendaLin.Basic
 				Type[]? generictypes = null;
 				// A backtick names explicit generic arity; the suffix is stripped after the
 				// generic method is resolved.
-				int bti = MemberName!.IndexOf('`');
-				if ( bti != -1 )
+				int backtick = MemberName!.IndexOf('`');
+				if ( backtick != -1 )
 				{
 					MemberInfo[] mis = GetMember(type_, MemberName!, ((InvokeKind & WW_StaticInvokeKind) != 0));
 					if ( mis.Length != 0 )
 					{
-						MemberName = MemberName!.Substring(0, bti);
+						MemberName = MemberName!.Substring(0, backtick);
 						generictypes = ((MethodInfo)(mis[0])).GetGenericArguments();
 						GenericCount = generictypes.Length;
 					}
@@ -1253,8 +1252,8 @@ namespace FendaLin.Basic
 					var xm = ((NetContext)Context).GetExtensionMethods(t, MemberName!);
 					if ( xm.Count > 0 )
 					{
-						bool hidevb6 = (InvokeKind & WW_StrictEnumInvokeKind) != 0;
-						var criteria = new _SearchCriteria(paramtypes, generictypes, true, Names, hidevb6, checkparams);
+						bool strictenum = (InvokeKind & WW_StrictEnumInvokeKind) != 0;
+						var criteria = new _SearchCriteria(paramtypes, generictypes, true, Names, strictenum, checkparams);
 						MemberInfo[] xms = xm.ToArray();
 						best_extension = criteria.FindBest(xms);
 					}
@@ -1317,8 +1316,8 @@ namespace FendaLin.Basic
 				break;
 			}
 
-			bool hidevb6 = (InvokeKind & WW_StrictEnumInvokeKind) != 0;
-			_SearchCriteria criteria = new _SearchCriteria(argtypes, generictypes, false, Names, hidevb6, restrict);
+			bool strictenum = (InvokeKind & WW_StrictEnumInvokeKind) != 0;
+			_SearchCriteria criteria = new _SearchCriteria(argtypes, generictypes, false, Names, strictenum, restrict);
 
 			bool anypossible = false;
 			while ( tqueue.Count > 0 )
@@ -1709,13 +1708,13 @@ namespace FendaLin.Basic
 			{
 				if ( memberinfo.MemberType == MemberTypes.Method )
 				{
-					var mmi = (MethodInfo)memberinfo;
-					if ( mmi.IsGenericMethodDefinition )
+					var method = (MethodInfo)memberinfo;
+					if ( method.IsGenericMethodDefinition )
 					{
 						try
 						{
-							mmi = mmi.MakeGenericMethod(tupletype.GetGenericArguments());
-							results.Add(mmi);
+							method = method.MakeGenericMethod(tupletype.GetGenericArguments());
+							results.Add(method);
 						}
 						catch
 						{

@@ -284,7 +284,7 @@ namespace FendaLin.Basic
 			}
 		}
 
-		public void FindMember(string Name, List<string> ImportPrefixs, ref Type t)
+		public void FindMember(string Name, List<string> ImportPrefixes, ref Type t)
 		{
 			if (assembly_ == null)
 			{
@@ -299,7 +299,7 @@ namespace FendaLin.Basic
 
 			if (!string.IsNullOrEmpty(ExtensionName))
 			{
-				foreach (string imp in ImportPrefixs)
+				foreach (string imp in ImportPrefixes)
 				{
 					Type type = null;
 					if (!string.IsNullOrEmpty(imp) && !string.IsNullOrEmpty(TypeName))
@@ -353,14 +353,14 @@ namespace FendaLin.Basic
 			}
 		}
 
-		public MethodInfo GetExtensionMethod(Dictionary<string, List<Type>> findextendcache, Type type, List<string> importprefixs, string name, Type[] paramtypes, short InvokeKind)
+		public MethodInfo GetExtensionMethod(Dictionary<string, List<Type>> findextendcache, Type type, List<string> importprefixes, string name, Type[] paramtypes, short InvokeKind)
 		{
 			if (assembly_ == null)
 			{
 				return null;
 			}
 
-			foreach (string imp in importprefixs)
+			foreach (string imp in importprefixes)
 			{
 				var methods = GetExtensionMethods(findextendcache, type, imp, name);
 				if (methods != null && methods.Count > 0)
@@ -498,14 +498,14 @@ namespace FendaLin.Basic
 			}
 		}
 
-		public void FindType(string TypeName, List<string> ImportPrefixs, ref Type t)
+		public void FindType(string TypeName, List<string> ImportPrefixes, ref Type t)
 		{
 			if (assembly_ == null || string.IsNullOrEmpty(TypeName))
 			{
 				return;
 			}
 
-			foreach (string importprefix in ImportPrefixs)
+			foreach (string importprefix in ImportPrefixes)
 			{
 				string typename;
 				if (string.IsNullOrEmpty(importprefix))

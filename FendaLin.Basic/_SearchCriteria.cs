@@ -146,7 +146,7 @@ namespace FendaLin.Basic
 
       foreach (MemberInfo mi in mis)
       {
-        int score = Match_(mi, null, argtypes);
+        int score = MatchScore(mi, null, argtypes);
         if (score > matchscore)
         {
           matchscore = score;
@@ -162,7 +162,7 @@ namespace FendaLin.Basic
           targs[i] = typeof(object);
         foreach (MemberInfo mi in mis)
         {
-          int score = Match_(mi, null, targs);
+          int score = MatchScore(mi, null, targs);
           if (score > matchscore)
           {
             matchscore = score;
@@ -181,7 +181,7 @@ namespace FendaLin.Basic
                       Type[] generictypes,
                       Type[] argtypes)
     {
-      if (Match_(mi, generictypes, argtypes) > 0)
+      if (MatchScore(mi, generictypes, argtypes) > 0)
         return true;
       else
       {
@@ -195,30 +195,30 @@ namespace FendaLin.Basic
       }
     }
 
-    private int Match_(MemberInfo mi,
-                       Type[] generictypes,
-                       Type[] argtypes)
+    private int MatchScore(MemberInfo mi,
+                           Type[] generictypes,
+                           Type[] argtypes)
     {
-      return Match__(mi,
-                     argtypes,
-                     generictypes,
-                     extension_,
-                     names_,
-                     strictenum_,
-                     needparams_);
+      return CalcMatchScore(mi,
+                            argtypes,
+                            generictypes,
+                            extension_,
+                            names_,
+                            strictenum_,
+                            needparams_);
     }
 
     /// <summary>
     /// Scores start at 2e9 and every conversion subtracts a penalty, so a larger result is a closer
     /// fit and 0 always means no match.
     /// </summary>
-    private static int Match__(MemberInfo mi,
-                               Type[] argtypes,
-                               Type[] generictypes,
-                               bool extension,
-                               string[] names,
-                               bool strictenum = false,
-                               bool needparams = false)
+    private static int CalcMatchScore(MemberInfo mi,
+                                      Type[] argtypes,
+                                      Type[] generictypes,
+                                      bool extension,
+                                      string[] names,
+                                      bool strictenum = false,
+                                      bool needparams = false)
     {
       ParameterInfo[] @params = null;
 

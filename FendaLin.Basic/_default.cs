@@ -53,8 +53,7 @@ namespace FendaLin.Basic {
 			}
 			set
 			{
-        object value2 = value;
-        values_[index] = factory_.WrapObject(value2);
+        values_[index] = factory_.WrapObject(value);
 			}
 		}
 
@@ -109,9 +108,7 @@ internal class _DynamicStructure: DynamicObject
 
     public static object Create(NetFactory factory, string names, object[] Args)
     {
-      object[] Args2 = factory.WrapArray(Args);
-
-      return new _DynamicStructure( factory, names, Args2 );
+      return new _DynamicStructure( factory, names, factory.WrapArray(Args) );
     }
 
 	/// <summary>
@@ -341,7 +338,7 @@ internal class _ImportDefs
 		if ( String.IsNullOrEmpty(name))
 		   return name;    // No Alias possible, can't attempt extensions
 	   
-     string name2 = name;
+     string shortest = name;
 	   string fullname;
 	   // use the longest possible match
 	   foreach (string import in imps_) 
@@ -352,23 +349,23 @@ internal class _ImportDefs
 			     && string.Compare(name.Substring(0, import.Length + 1), import + ".", /*ignore case*/true) == 0)
 			  {
 			     fullname = name.Substring(import.Length+1);  // rest of name?
-			     if ( !String.IsNullOrEmpty(fullname) && fullname.Length < name2.Length 
+			     if ( !String.IsNullOrEmpty(fullname) && fullname.Length < shortest.Length 
                     && !comcallback.IsComType(fullname))
-			        name2 = fullname;
+			        shortest = fullname;
 			  }
 			}
 	   }
-    if ( name2.Length < name.Length )
-       return name2;
+    if ( shortest.Length < name.Length )
+       return shortest;
 
 		// Reverse table from alias target to alias name is built lazily and must be reset whenever
 		// aliases_ changes.
 		if ( revaliases_ == null )
 		{
 		  revaliases_ = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-			foreach (string aliaz in aliases_)
+			foreach (string alias in aliases_)
 			{
-				string[] splits = aliaz.Split('=');
+				string[] splits = alias.Split('=');
 				// Aliases are "alias=target"; the first alias for a target wins.
 				if (splits.Length >= 2 && !revaliases_.ContainsKey(splits[1]))
 				{
@@ -383,10 +380,10 @@ internal class _ImportDefs
 	   do
 	   {
 		   fullname = fullname.Substring(0, curlen);
-		   string text2 = null;
-		   if (revaliases_.TryGetValue(fullname, out text2))
+		   string aliasname = null;
+		   if (revaliases_.TryGetValue(fullname, out aliasname))
 		   {
-			   name = text2 + name.Substring(curlen);
+			   name = aliasname + name.Substring(curlen);
 			   break;
 		   }
 		  curlen = fullname.LastIndexOf('.', curlen-1);
