@@ -28,7 +28,7 @@ namespace FendaLin.Basic
 			public _RemoteTarget(_DelegateWrapper dw) { dw_ = dw; }
 		}
 		/// <summary>
-		/// Void handler with no parameters; it sits at index 0 of s_ts.
+		/// Void handler with no parameters; it sits at index 0 of s_targetTypes.
 		/// </summary>
 		internal class _RemoteTargetV : _RemoteTarget
 		{
@@ -187,7 +187,7 @@ namespace FendaLin.Basic
 		}
 		/// <summary>
 		/// Void handlers whose last parameter alone is by reference; the earlier parameters are by
-		/// value. The arity n sits at index n + 16 of s_ts.
+		/// value. The arity n sits at index n + 16 of s_targetTypes.
 		/// </summary>
 		internal class _RemoteTargetR<T1> : _RemoteTarget
 		{
@@ -354,7 +354,7 @@ namespace FendaLin.Basic
 		}
 		/// <summary>
 		/// Void handlers whose parameters are all by reference. The arity n sits at index n + 32 of
-		/// s_ts. Each slot is copied back in order after the wrapper returns, so a failed cast
+		/// s_targetTypes. Each slot is copied back in order after the wrapper returns, so a failed cast
 		/// leaves the earlier ref arguments already updated.
 		/// </summary>
 		internal class _RemoteTargetAR<T1> : _RemoteTarget
@@ -646,69 +646,69 @@ namespace FendaLin.Basic
 		/// 32 last parameter by reference, 33 to 48 all by reference. The selection arithmetic in
 		/// CreateGenericDelegate depends on this exact order.
 		/// </summary>
-		private static Type[] s_ts;
+		private static Type[] s_targetTypes;
 		/// <summary>
 		/// Maps a key built from the parameter types to the closed generic type, so MakeGenericType
 		/// runs once per distinct signature.
 		/// </summary>
-		private static Dictionary<string, Type> s_tcache;
+		private static Dictionary<string, Type> s_targetTypeCache;
 		static _DelegateRemoteTarget()
 		{
 			// 49 entries: one parameterless type plus three bands of 16.
-			s_ts = new Type[49];
-			s_tcache = new Dictionary<string, Type>();
-			s_ts[0] = typeof(_RemoteTargetV);
-			s_ts[1] = typeof(_RemoteTargetV<>);
-			s_ts[2] = typeof(_RemoteTargetV<,>);
-			s_ts[3] = typeof(_RemoteTargetV<,,>);
-			s_ts[4] = typeof(_RemoteTargetV<,,,>);
-			s_ts[5] = typeof(_RemoteTargetV<,,,,>);
-			s_ts[6] = typeof(_RemoteTargetV<,,,,,>);
-			s_ts[7] = typeof(_RemoteTargetV<,,,,,,>);
-			s_ts[8] = typeof(_RemoteTargetV<,,,,,,,>);
-			s_ts[9] = typeof(_RemoteTargetV<,,,,,,,,>);
-			s_ts[10] = typeof(_RemoteTargetV<,,,,,,,,,>);
-			s_ts[11] = typeof(_RemoteTargetV<,,,,,,,,,,>);
-			s_ts[12] = typeof(_RemoteTargetV<,,,,,,,,,,,>);
-			s_ts[13] = typeof(_RemoteTargetV<,,,,,,,,,,,,>);
-			s_ts[14] = typeof(_RemoteTargetV<,,,,,,,,,,,,,>);
-			s_ts[15] = typeof(_RemoteTargetV<,,,,,,,,,,,,,,>);
-			s_ts[16] = typeof(_RemoteTargetV<,,,,,,,,,,,,,,,>);
-			s_ts[17] = typeof(_RemoteTargetR<>);
-			s_ts[18] = typeof(_RemoteTargetR<,>);
-			s_ts[19] = typeof(_RemoteTargetR<,,>);
-			s_ts[20] = typeof(_RemoteTargetR<,,,>);
-			s_ts[21] = typeof(_RemoteTargetR<,,,,>);
-			s_ts[22] = typeof(_RemoteTargetR<,,,,,>);
-			s_ts[23] = typeof(_RemoteTargetR<,,,,,,>);
-			s_ts[24] = typeof(_RemoteTargetR<,,,,,,,>);
-			s_ts[25] = typeof(_RemoteTargetR<,,,,,,,,>);
-			s_ts[26] = typeof(_RemoteTargetR<,,,,,,,,,>);
-			s_ts[27] = typeof(_RemoteTargetR<,,,,,,,,,,>);
-			s_ts[28] = typeof(_RemoteTargetR<,,,,,,,,,,,>);
-			s_ts[29] = typeof(_RemoteTargetR<,,,,,,,,,,,,>);
-			s_ts[30] = typeof(_RemoteTargetR<,,,,,,,,,,,,,>);
-			s_ts[31] = typeof(_RemoteTargetR<,,,,,,,,,,,,,,>);
-			s_ts[32] = typeof(_RemoteTargetR<,,,,,,,,,,,,,,,>);
-			s_ts[33] = typeof(_RemoteTargetAR<>);
-			s_ts[34] = typeof(_RemoteTargetAR<,>);
-			s_ts[35] = typeof(_RemoteTargetAR<,,>);
-			s_ts[36] = typeof(_RemoteTargetAR<,,,>);
-			s_ts[37] = typeof(_RemoteTargetAR<,,,,>);
-			s_ts[38] = typeof(_RemoteTargetAR<,,,,,>);
-			s_ts[39] = typeof(_RemoteTargetAR<,,,,,,>);
-			s_ts[40] = typeof(_RemoteTargetAR<,,,,,,,>);
-			s_ts[41] = typeof(_RemoteTargetAR<,,,,,,,,>);
-			s_ts[42] = typeof(_RemoteTargetAR<,,,,,,,,,>);
-			s_ts[43] = typeof(_RemoteTargetAR<,,,,,,,,,,>);
-			s_ts[44] = typeof(_RemoteTargetAR<,,,,,,,,,,,>);
-			s_ts[45] = typeof(_RemoteTargetAR<,,,,,,,,,,,,>);
-			s_ts[46] = typeof(_RemoteTargetAR<,,,,,,,,,,,,,>);
-			s_ts[47] = typeof(_RemoteTargetAR<,,,,,,,,,,,,,,>);
-			s_ts[48] = typeof(_RemoteTargetAR<,,,,,,,,,,,,,,,>);
+			s_targetTypes = new Type[49];
+			s_targetTypeCache = new Dictionary<string, Type>();
+			s_targetTypes[0] = typeof(_RemoteTargetV);
+			s_targetTypes[1] = typeof(_RemoteTargetV<>);
+			s_targetTypes[2] = typeof(_RemoteTargetV<,>);
+			s_targetTypes[3] = typeof(_RemoteTargetV<,,>);
+			s_targetTypes[4] = typeof(_RemoteTargetV<,,,>);
+			s_targetTypes[5] = typeof(_RemoteTargetV<,,,,>);
+			s_targetTypes[6] = typeof(_RemoteTargetV<,,,,,>);
+			s_targetTypes[7] = typeof(_RemoteTargetV<,,,,,,>);
+			s_targetTypes[8] = typeof(_RemoteTargetV<,,,,,,,>);
+			s_targetTypes[9] = typeof(_RemoteTargetV<,,,,,,,,>);
+			s_targetTypes[10] = typeof(_RemoteTargetV<,,,,,,,,,>);
+			s_targetTypes[11] = typeof(_RemoteTargetV<,,,,,,,,,,>);
+			s_targetTypes[12] = typeof(_RemoteTargetV<,,,,,,,,,,,>);
+			s_targetTypes[13] = typeof(_RemoteTargetV<,,,,,,,,,,,,>);
+			s_targetTypes[14] = typeof(_RemoteTargetV<,,,,,,,,,,,,,>);
+			s_targetTypes[15] = typeof(_RemoteTargetV<,,,,,,,,,,,,,,>);
+			s_targetTypes[16] = typeof(_RemoteTargetV<,,,,,,,,,,,,,,,>);
+			s_targetTypes[17] = typeof(_RemoteTargetR<>);
+			s_targetTypes[18] = typeof(_RemoteTargetR<,>);
+			s_targetTypes[19] = typeof(_RemoteTargetR<,,>);
+			s_targetTypes[20] = typeof(_RemoteTargetR<,,,>);
+			s_targetTypes[21] = typeof(_RemoteTargetR<,,,,>);
+			s_targetTypes[22] = typeof(_RemoteTargetR<,,,,,>);
+			s_targetTypes[23] = typeof(_RemoteTargetR<,,,,,,>);
+			s_targetTypes[24] = typeof(_RemoteTargetR<,,,,,,,>);
+			s_targetTypes[25] = typeof(_RemoteTargetR<,,,,,,,,>);
+			s_targetTypes[26] = typeof(_RemoteTargetR<,,,,,,,,,>);
+			s_targetTypes[27] = typeof(_RemoteTargetR<,,,,,,,,,,>);
+			s_targetTypes[28] = typeof(_RemoteTargetR<,,,,,,,,,,,>);
+			s_targetTypes[29] = typeof(_RemoteTargetR<,,,,,,,,,,,,>);
+			s_targetTypes[30] = typeof(_RemoteTargetR<,,,,,,,,,,,,,>);
+			s_targetTypes[31] = typeof(_RemoteTargetR<,,,,,,,,,,,,,,>);
+			s_targetTypes[32] = typeof(_RemoteTargetR<,,,,,,,,,,,,,,,>);
+			s_targetTypes[33] = typeof(_RemoteTargetAR<>);
+			s_targetTypes[34] = typeof(_RemoteTargetAR<,>);
+			s_targetTypes[35] = typeof(_RemoteTargetAR<,,>);
+			s_targetTypes[36] = typeof(_RemoteTargetAR<,,,>);
+			s_targetTypes[37] = typeof(_RemoteTargetAR<,,,,>);
+			s_targetTypes[38] = typeof(_RemoteTargetAR<,,,,,>);
+			s_targetTypes[39] = typeof(_RemoteTargetAR<,,,,,,>);
+			s_targetTypes[40] = typeof(_RemoteTargetAR<,,,,,,,>);
+			s_targetTypes[41] = typeof(_RemoteTargetAR<,,,,,,,,>);
+			s_targetTypes[42] = typeof(_RemoteTargetAR<,,,,,,,,,>);
+			s_targetTypes[43] = typeof(_RemoteTargetAR<,,,,,,,,,,>);
+			s_targetTypes[44] = typeof(_RemoteTargetAR<,,,,,,,,,,,>);
+			s_targetTypes[45] = typeof(_RemoteTargetAR<,,,,,,,,,,,,>);
+			s_targetTypes[46] = typeof(_RemoteTargetAR<,,,,,,,,,,,,,>);
+			s_targetTypes[47] = typeof(_RemoteTargetAR<,,,,,,,,,,,,,,>);
+			s_targetTypes[48] = typeof(_RemoteTargetAR<,,,,,,,,,,,,,,,>);
 		}
 		/// <summary>
-		/// Equals the width of each band in s_ts, so adding it once or twice moves the index from
+		/// Equals the width of each band in s_targetTypes, so adding it once or twice moves the index from
 		/// one band to the next.
 		/// </summary>
 		private const int maxparamcount = 16;
@@ -719,38 +719,38 @@ namespace FendaLin.Basic
 		/// </summary>
 		public static Delegate CreateGenericDelegate(object target, Type handlertype, MethodInfo methodinfo)
 		{
-			// Any non-void return type leaves rtt null and ends in the exception below.
+			// Any non-void return type leaves targetType null and ends in the exception below.
 			Type rt = methodinfo.ReturnParameter.ParameterType;
 			ParameterInfo[] pa = methodinfo.GetParameters();
-			Type rtt = null;
+			Type targetType = null;
 			if (rt == typeof(void))
 			{
 				int pn = pa.Length;
 				if (pn == 0)
 				{
-					rtt = s_ts[0];
+					targetType = s_targetTypes[0];
 				}
 				else if (pn <= maxparamcount)
 				{
-					// bin stays true when no parameter before the last is by reference, and bbr
+					// noneByRef stays true when no parameter before the last is by reference, and allByRef
 					// stays true when every parameter before the last is by reference. The last
 					// parameter is checked below and again when the index is chosen.
-					bool bin = true;
-					bool bbr = true;
-					// With one parameter this loop does not run, so bin and bbr are both true.
+					bool noneByRef = true;
+					bool allByRef = true;
+					// With one parameter this loop does not run, so noneByRef and allByRef are both true.
 					for (int i = 0; i < pn - 1; ++i)
 					{
 						if (pa[i].ParameterType.IsByRef)
-							bin = false;
+							noneByRef = false;
 						else
-							bbr = false;
+							allByRef = false;
 					}
 					// A mix of by-ref and by-value parameters before the last one, or by-ref
 					// parameters followed by a by-value last one, has no matching target type.
-					if (bin || (bbr && pa[pn - 1].ParameterType.IsByRef))
+					if (noneByRef || (allByRef && pa[pn - 1].ParameterType.IsByRef))
 					{
 						Type[] types = new Type[pn];
-						System.Text.StringBuilder tcns = new System.Text.StringBuilder();
+						System.Text.StringBuilder keyBuilder = new System.Text.StringBuilder();
 						for (int i = 0; i < pn; ++i)
 						{
 							// The key records value types and by-ref element types by their
@@ -763,12 +763,12 @@ namespace FendaLin.Basic
 								// The generic arguments use the element type; the ref comes from
 								// the Invoke signature of the chosen class.
 								ti = ti.GetElementType();
-								tcns.Append("&");
-								tcns.Append(ti.AssemblyQualifiedName);
+								keyBuilder.Append("&");
+								keyBuilder.Append(ti.AssemblyQualifiedName);
 							}
 							else if (ti.IsValueType)
 							{
-								tcns.Append(ti.AssemblyQualifiedName);
+								keyBuilder.Append(ti.AssemblyQualifiedName);
 							}
 							else
 							{
@@ -780,14 +780,14 @@ namespace FendaLin.Basic
 							types[i] = ti;
 							// The separator keeps positions distinct, so (int, string) and
 							// (string, int) produce different keys.
-							tcns.Append("|");
+							keyBuilder.Append("|");
 						}
 						// Example: (int, string, ref double) gives "<int name>|" + "|" + "&<double
 						// name>|".
-						string tcn = tcns.ToString();
+						string key = keyBuilder.ToString();
 						// Dictionary is not synchronized; this lookup and the Add below assume one
 						// caller at a time.
-						if (!s_tcache.TryGetValue(tcn, out rtt))
+						if (!s_targetTypeCache.TryGetValue(key, out targetType))
 						{
 							// A by-ref last parameter moves the index into the second band.
 							// Example: (int, string, ref double) gives 3 + 16 = 19, which is
@@ -796,14 +796,14 @@ namespace FendaLin.Basic
 								pn += maxparamcount;
 							// When all parameters are by ref, the index moves once more into the
 							// third band. Example: three ref parameters give 3 + 16 + 16 = 35,
-							// which is _RemoteTargetAR<,,>. With a single ref parameter, bin and
-							// bbr are both true, so it lands at 33.
-							if (bbr && pa[pa.Length - 1].ParameterType.IsByRef)
+							// which is _RemoteTargetAR<,,>. With a single ref parameter, noneByRef and
+							// allByRef are both true, so it lands at 33.
+							if (allByRef && pa[pa.Length - 1].ParameterType.IsByRef)
 								pn += maxparamcount;
 							// types has pn entries taken before the offsets were added, which
 							// matches the arity of the chosen open type.
-							rtt = s_ts[pn].MakeGenericType(types);
-							s_tcache.Add(tcn, rtt);
+							targetType = s_targetTypes[pn].MakeGenericType(types);
+							s_targetTypeCache.Add(key, targetType);
 						}
 					}
 				}
@@ -811,17 +811,17 @@ namespace FendaLin.Basic
 
 			// Thrown for a non-void return, more than 16 parameters, or a parameter layout the
 			// bands cannot express.
-			if (rtt == null)
+			if (targetType == null)
 				throw new SerializationException("Could not create a delegate to marshal the event between AppDomains.");
 
 			// Passes the wrapper to the constructor of the chosen target type; the original target
 			// is replaced by the new proxy-capable instance.
-			target = Activator.CreateInstance(rtt, new object[] {target});
+			target = Activator.CreateInstance(targetType, new object[] {target});
 			// Each target class declares exactly one Invoke, so lookup by name is unambiguous.
-			MethodInfo mii = rtt.GetMethod("Invoke");
+			MethodInfo invoke = targetType.GetMethod("Invoke");
 			// Throws if handlertype's signature does not match the chosen Invoke, for example when
 			// a reference-type parameter could not bind to object.
-			Delegate d = Delegate.CreateDelegate(handlertype, target, mii);
+			Delegate d = Delegate.CreateDelegate(handlertype, target, invoke);
 			return d;
 		}
 	}
