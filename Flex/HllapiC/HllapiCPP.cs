@@ -130,14 +130,14 @@ namespace Flex.HllapiC
         
         public static ushort WD_SetSessionParameters (ushort hInstance, IntPtr pStr)
         {
-            // Returns 8 without calling the dispatcher; WD_QuerySessions, WD_Convert, WD_GetKey
-            // and WD_Pause do the same.
-            return 8;
+            // Returns WHLLNOTAVAILABLE without calling the dispatcher; WD_QuerySessions,
+            // WD_Convert, WD_GetKey and WD_Pause do the same.
+            return RETURNCODE.WHLLNOTAVAILABLE;
         }
         
         public static ushort WD_QuerySessions (ushort hInstance, IntPtr pCount, IntPtr pStr)
         {
-             return 8;
+             return RETURNCODE.WHLLNOTAVAILABLE;
         }
 
         
@@ -267,19 +267,19 @@ namespace Flex.HllapiC
         
         public static ushort WD_Convert (ushort hInstance, ushort nType, IntPtr pCount, IntPtr pStr)
         {
-            return 8;
+            return RETURNCODE.WHLLNOTAVAILABLE;
         }
         
         
         public static ushort WD_GetKey (ushort hInstance, IntPtr pStr)
         {
-             return 8;
+             return RETURNCODE.WHLLNOTAVAILABLE;
        }
         
         
         public static ushort WD_Pause (ushort hInstance, ushort nTime)
         {
-            return 8;
+            return RETURNCODE.WHLLNOTAVAILABLE;
         }
 
         /// <summary>
@@ -500,8 +500,8 @@ namespace Flex.HllapiC
                     Marshal.Copy(bArray, 0, HllDataStr, nLength );
                     return;
                 default:
-                    // Any function code without a case returns 44 and touches no buffer.
-                    PsPosRetCode = 44;
+                    // Any function code without a case returns WHLLNOTSUPPORTED and touches no buffer.
+                    PsPosRetCode = RETURNCODE.WHLLNOTSUPPORTED;
                     return;
             }
         }
