@@ -169,20 +169,20 @@ namespace FendaLin.Basic
 
 				switch ( VT)
 				{
-					case WW_BOOL : resType = typeof(System.Boolean);		break;
-					case WW_INT8 : resType = typeof(System.SByte);			break;
-					case WW_UINT8 : resType = typeof(System.Byte);			break;
-					case WW_INT16 : resType = typeof(System.Int16);			break;
-					case WW_UINT16 : resType = typeof(System.UInt16);		break;
-					case WW_INT32 : resType = typeof(System.Int32);			break;
-					case WW_UINT32 : resType = typeof(System.UInt32);		break;
-					case WW_INT64 : resType = typeof(System.Int64);			break;
-					case WW_UINT64 : resType = typeof(System.UInt64);		break;
+					case WW_BOOL : resType = typeof(System.Boolean);	break;
+					case WW_INT8 : resType = typeof(System.SByte);		break;
+					case WW_UINT8 : resType = typeof(System.Byte);		break;
+					case WW_INT16 : resType = typeof(System.Int16);		break;
+					case WW_UINT16 : resType = typeof(System.UInt16);	break;
+					case WW_INT32 : resType = typeof(System.Int32);		break;
+					case WW_UINT32 : resType = typeof(System.UInt32);	break;
+					case WW_INT64 : resType = typeof(System.Int64);		break;
+					case WW_UINT64 : resType = typeof(System.UInt64);	break;
 					case WW_DEC : resType = typeof(System.Decimal);		break;
 					case WW_SNG : resType = typeof(System.Single);		break;
 					case WW_DBL : resType = typeof(System.Double);		break;
-					case WW_DAT : resType = typeof(System.DateTime);		break;
-					case WW_CHAR : resType = typeof(System.Char);	break;	// C# char.
+					case WW_DAT : resType = typeof(System.DateTime);	break;
+					case WW_CHAR : resType = typeof(System.Char);		break;	// C# char.
 					case WW_STR : resType = typeof(System.String);		break;
 				}
 				if ( resType != null)
@@ -272,61 +272,61 @@ namespace FendaLin.Basic
 			object result = null;
 			switch ( Opnum)
 			{
-				case WW_OPNUM_ABS : result = value_.Abs_();			break;
-				case WW_OPNUM_ASC : result = value_.Asc_();			break;
-				case WW_OPNUM_ASCW : result = value_.AscW_();			break;
-				case WW_OPNUM_ATN : result = value_.Atan_();			break;
-				case WW_OPNUM_CBOOL : result = value_.CBool_();			break;
-				case WW_OPNUM_CBYTE : result = value_.CByte_();			break;
-				case WW_OPNUM_CHR : result = value_.Chr_();			break;
-				case WW_OPNUM_CHRW : result = value_.ChrW_();			break;
-				case WW_OPNUM_COS : result = value_.Cos_();			break;
+				case WW_OPNUM_ABS : result = value_.Abs_();					break;
+				case WW_OPNUM_ASC : result = value_.Asc_();					break;
+				case WW_OPNUM_ASCW : result = value_.AscW_();				break;
+				case WW_OPNUM_ATN : result = value_.Atan_();				break;
+				case WW_OPNUM_CBOOL : result = value_.CBool_();				break;
+				case WW_OPNUM_CBYTE : result = value_.CByte_();				break;
+				case WW_OPNUM_CHR : result = value_.Chr_();					break;
+				case WW_OPNUM_CHRW : result = value_.ChrW_();				break;
+				case WW_OPNUM_COS : result = value_.Cos_();					break;
 				case WW_OPNUM_CSBYTE : result = value_.CSByte_();			break;
-				case WW_OPNUM_CSHORT : result = value_.CShort_();		break;
-				case WW_OPNUM_CUSHORT : result = value_.CUShort_();		break;
-				case WW_OPNUM_CINT : result = value_.CInt_();			break;
-				case WW_OPNUM_CUINT : result = value_.CUInt_();			break;
-				case WW_OPNUM_CLNG : result = value_.CLng_();			break;
-				case WW_OPNUM_CULNG : result = value_.CULng_();			break;
-				case WW_OPNUM_CSNG : result = value_.CSng_();			break;
-				case WW_OPNUM_CDBL : result = value_.CDbl_();			break;
-				case WW_OPNUM_CDATE : result = value_.CDate_();			break;
-				case WW_OPNUM_CDEC : result = value_.CDec_();			break;
-				case WW_OPNUM_CCHAR : result = value_.CChar_();			break;
-				case WW_OPNUM_CSTR : result = value_.CStr_();			break;
-				case WW_OPNUM_EXP : result = value_.Exp_();			break;
-				case WW_OPNUM_FIX : result = value_.Fix_();			break;
-				case WW_OPNUM_HEX : result = value_.Hex_();			break;
-				case WW_OPNUM_INT : result = value_.Int_();			break;
-				case WW_OPNUM_ISARRAY : result = value_.IsArray_();		break;
-				case WW_OPNUM_ISDATE : result = value_.IsDate_();		break;
+				case WW_OPNUM_CSHORT : result = value_.CShort_();			break;
+				case WW_OPNUM_CUSHORT : result = value_.CUShort_();			break;
+				case WW_OPNUM_CINT : result = value_.CInt_();				break;
+				case WW_OPNUM_CUINT : result = value_.CUInt_();				break;
+				case WW_OPNUM_CLNG : result = value_.CLng_();				break;
+				case WW_OPNUM_CULNG : result = value_.CULng_();				break;
+				case WW_OPNUM_CSNG : result = value_.CSng_();				break;
+				case WW_OPNUM_CDBL : result = value_.CDbl_();				break;
+				case WW_OPNUM_CDATE : result = value_.CDate_();				break;
+				case WW_OPNUM_CDEC : result = value_.CDec_();				break;
+				case WW_OPNUM_CCHAR : result = value_.CChar_();				break;
+				case WW_OPNUM_CSTR : result = value_.CStr_();				break;
+				case WW_OPNUM_EXP : result = value_.Exp_();					break;
+				case WW_OPNUM_FIX : result = value_.Fix_();					break;
+				case WW_OPNUM_HEX : result = value_.Hex_();					break;
+				case WW_OPNUM_INT : result = value_.Int_();					break;
+				case WW_OPNUM_ISARRAY : result = value_.IsArray_();			break;
+				case WW_OPNUM_ISDATE : result = value_.IsDate_();			break;
 				case WW_OPNUM_ISDBNULL : result = value_.IsDBNull_();		break;
-				case WW_OPNUM_ISERROR : result = value_.IsError_();		break;
+				case WW_OPNUM_ISERROR : result = value_.IsError_();			break;
 				case WW_OPNUM_ISNOTHING : result = value_.IsNothing_();		break;
 				case WW_OPNUM_ISNUMERIC : result = value_.IsNumeric_();		break;
 				case WW_OPNUM_ISREFERENCE : result = value_.IsReference_();	break;
-				case WW_OPNUM_LCASE : result = value_.LCase_();			break;
-				case WW_OPNUM_LEN : result = value_.Len_();			break;
-				case WW_OPNUM_LOG : result = value_.Log_();			break;
-				case WW_OPNUM_LTRIM : result = value_.LTrim_();			break;
-				case WW_OPNUM_NEG : result = value_.Neg_();			break;
-				case WW_OPNUM_NOT : result = value_.Not_();			break;
-				case WW_OPNUM_OCT : result = value_.Oct_();			break;
-				case WW_OPNUM_POS : result = value_.Pos_();			break;
-				case WW_OPNUM_RTRIM : result = value_.RTrim_();			break;
-				case WW_OPNUM_SGN : result = value_.Sgn_();			break;
-				case WW_OPNUM_SIN : result = value_.Sin_();			break;
-				case WW_OPNUM_SPACE : result = value_.Space_();			break;
-				case WW_OPNUM_SQR : result = value_.Sqrt_();			break;
-				case WW_OPNUM_STR : result = value_.Str_();			break;
+				case WW_OPNUM_LCASE : result = value_.LCase_();				break;
+				case WW_OPNUM_LEN : result = value_.Len_();					break;
+				case WW_OPNUM_LOG : result = value_.Log_();					break;
+				case WW_OPNUM_LTRIM : result = value_.LTrim_();				break;
+				case WW_OPNUM_NEG : result = value_.Neg_();					break;
+				case WW_OPNUM_NOT : result = value_.Not_();					break;
+				case WW_OPNUM_OCT : result = value_.Oct_();					break;
+				case WW_OPNUM_POS : result = value_.Pos_();					break;
+				case WW_OPNUM_RTRIM : result = value_.RTrim_();				break;
+				case WW_OPNUM_SGN : result = value_.Sgn_();					break;
+				case WW_OPNUM_SIN : result = value_.Sin_();					break;
+				case WW_OPNUM_SPACE : result = value_.Space_();				break;
+				case WW_OPNUM_SQR : result = value_.Sqrt_();				break;
+				case WW_OPNUM_STR : result = value_.Str_();					break;
 				case WW_OPNUM_STRREVERSE : result = value_.StrReverse_();	break;
 				case WW_OPNUM_SYSTEMTYPENAME : result = value_.SystemTypeName_();break;
-				case WW_OPNUM_TAN : result = value_.Tan_();			break;
-				case WW_OPNUM_TRIM : result = value_.Trim_();			break;
+				case WW_OPNUM_TAN : result = value_.Tan_();					break;
+				case WW_OPNUM_TRIM : result = value_.Trim_();				break;
 				case WW_OPNUM_TYPENAME : result = value_.TypeName_();		break;
-				case WW_OPNUM_UCASE : result = value_.UCase_();			break;
-				case WW_OPNUM_VAL : result = value_.Val_();			break;
-				case WW_OPNUM_VARTYPE : result = value_.VarType_();		break;
+				case WW_OPNUM_UCASE : result = value_.UCase_();				break;
+				case WW_OPNUM_VAL : result = value_.Val_();					break;
+				case WW_OPNUM_VARTYPE : result = value_.VarType_();			break;
 				case WW_OPNUM_VBTYPENAME : result = value_.VBTypeName_();	break;
 				default:
 					throw new InvalidOperationException("Unknown monadic opnum.");
@@ -342,30 +342,30 @@ namespace FendaLin.Basic
 			object result = null;
 			switch ( Opnum)
 			{
-				case WW_OPNUM_POW : result = value_.Pow_(value);		break;
-				case WW_OPNUM_MUL : result = value_.Mul_(value);		break;
-				case WW_OPNUM_DIV : result = value_.Div_(value);		break;
-				case WW_OPNUM_IDV : result = value_.IDv_(value);		break;
-				case WW_OPNUM_MOD : result = value_.Mod_(value);		break;
-				case WW_OPNUM_ADD : result = value_.Add_(value);		break;
-				case WW_OPNUM_SUB : result = value_.Sub_(value);		break;
-				case WW_OPNUM_SHL : result = value_.Shl_(value);		break;
-				case WW_OPNUM_SHR : result = value_.Shr_(value);		break;
-				case WW_OPNUM_LT : result = value_.LT_(value);		break;
-				case WW_OPNUM_LE : result = value_.LE_(value);		break;
-				case WW_OPNUM_GT : result = value_.GT_(value);		break;
-				case WW_OPNUM_GE : result = value_.GE_(value);		break;
-				case WW_OPNUM_EQ : result = value_.EQ_(value);		break;
-				case WW_OPNUM_NE : result = value_.NE_(value);		break;
-				case WW_OPNUM_AND : result = value_.And_(value);		break;
+				case WW_OPNUM_POW : result = value_.Pow_(value);			break;
+				case WW_OPNUM_MUL : result = value_.Mul_(value);			break;
+				case WW_OPNUM_DIV : result = value_.Div_(value);			break;
+				case WW_OPNUM_IDV : result = value_.IDv_(value);			break;
+				case WW_OPNUM_MOD : result = value_.Mod_(value);			break;
+				case WW_OPNUM_ADD : result = value_.Add_(value);			break;
+				case WW_OPNUM_SUB : result = value_.Sub_(value);			break;
+				case WW_OPNUM_SHL : result = value_.Shl_(value);			break;
+				case WW_OPNUM_SHR : result = value_.Shr_(value);			break;
+				case WW_OPNUM_LT : result = value_.LT_(value);				break;
+				case WW_OPNUM_LE : result = value_.LE_(value);				break;
+				case WW_OPNUM_GT : result = value_.GT_(value);				break;
+				case WW_OPNUM_GE : result = value_.GE_(value);				break;
+				case WW_OPNUM_EQ : result = value_.EQ_(value);				break;
+				case WW_OPNUM_NE : result = value_.NE_(value);				break;
+				case WW_OPNUM_AND : result = value_.And_(value);			break;
 				case WW_OPNUM_ANDALSO : result = value_.AndAlso_(value);	break;
-				case WW_OPNUM_OR : result = value_.Or_(value);		break;
-				case WW_OPNUM_ORELSE : result = value_.OrElse_(value);	break;
-				case WW_OPNUM_XOR : result = value_.Xor_(value);		break;
-				case WW_OPNUM_CAT : result = value_.Cat_(value);		break;
-				case WW_OPNUM_IS : result = value_.Is_(value);		break;
-				case WW_OPNUM_ISNOT : result = value_.IsNot_(value);	break;
-				case WW_OPNUM_LIKE : result = value_.Like_(value);		break;
+				case WW_OPNUM_OR : result = value_.Or_(value);				break;
+				case WW_OPNUM_ORELSE : result = value_.OrElse_(value);		break;
+				case WW_OPNUM_XOR : result = value_.Xor_(value);			break;
+				case WW_OPNUM_CAT : result = value_.Cat_(value);			break;
+				case WW_OPNUM_IS : result = value_.Is_(value);				break;
+				case WW_OPNUM_ISNOT : result = value_.IsNot_(value);		break;
+				case WW_OPNUM_LIKE : result = value_.Like_(value);			break;
 				default :
 					throw new InvalidOperationException("Unknown dyadic opnum.");
 			}
@@ -382,17 +382,17 @@ namespace FendaLin.Basic
 
 			switch ( Opnum)
 			{
-				case WW_OPNUM_LT : result = value_.LT_(value);		break;
-				case WW_OPNUM_LE : result = value_.LE_(value);		break;
-				case WW_OPNUM_GT : result = value_.GT_(value);		break;
-				case WW_OPNUM_GE : result = value_.GE_(value);		break;
-				case WW_OPNUM_EQ : result = value_.EQ_(value);		break;
-				case WW_OPNUM_NE : result = value_.NE_(value);		break;
+				case WW_OPNUM_LT : result = value_.LT_(value);				break;
+				case WW_OPNUM_LE : result = value_.LE_(value);				break;
+				case WW_OPNUM_GT : result = value_.GT_(value);				break;
+				case WW_OPNUM_GE : result = value_.GE_(value);				break;
+				case WW_OPNUM_EQ : result = value_.EQ_(value);				break;
+				case WW_OPNUM_NE : result = value_.NE_(value);				break;
 				case WW_OPNUM_ANDALSO : result = value_.AndAlso_(value);	break;
-				case WW_OPNUM_ORELSE : result = value_.OrElse_(value);	break;
-				case WW_OPNUM_IS : result = value_.Is_(value);		break;
-				case WW_OPNUM_ISNOT : result = value_.IsNot_(value);	break;
-				case WW_OPNUM_LIKE : result = value_.Like_(value);		break;
+				case WW_OPNUM_ORELSE : result = value_.OrElse_(value);		break;
+				case WW_OPNUM_IS : result = value_.Is_(value);				break;
+				case WW_OPNUM_ISNOT : result = value_.IsNot_(value);		break;
+				case WW_OPNUM_LIKE : result = value_.Like_(value);			break;
 				default:
 					throw new InvalidOperationException("Unknown boolean opnum.");
 			}
@@ -411,15 +411,15 @@ namespace FendaLin.Basic
 			// Left side compound operators.
 			switch ( Opnum)
 			{
-				case WW_OPNUM_ASSIGN_ADD : value_ = value_.Add_(value);		break;
-				case WW_OPNUM_ASSIGN_SUB : value_ = value_.Sub_(value);		break;
-				case WW_OPNUM_ASSIGN_MUL : value_ = value_.Mul_(value);		break;
-				case WW_OPNUM_ASSIGN_DIV : value_ = value_.Div_(value);		break;
-				case WW_OPNUM_ASSIGN_IDV : value_ = value_.IDv_(value);		break;
-				case WW_OPNUM_ASSIGN_POW : value_ = value_.Pow_(value);		break;
-				case WW_OPNUM_ASSIGN_SHL : value_ = value_.Shl_(value);		break;
-				case WW_OPNUM_ASSIGN_SHR : value_ = value_.Shr_(value);		break;
-				case WW_OPNUM_ASSIGN_CAT : value_ = value_.Cat_(value);		break;
+				case WW_OPNUM_ASSIGN_ADD : value_ = value_.Add_(value);	break;
+				case WW_OPNUM_ASSIGN_SUB : value_ = value_.Sub_(value);	break;
+				case WW_OPNUM_ASSIGN_MUL : value_ = value_.Mul_(value);	break;
+				case WW_OPNUM_ASSIGN_DIV : value_ = value_.Div_(value);	break;
+				case WW_OPNUM_ASSIGN_IDV : value_ = value_.IDv_(value);	break;
+				case WW_OPNUM_ASSIGN_POW : value_ = value_.Pow_(value);	break;
+				case WW_OPNUM_ASSIGN_SHL : value_ = value_.Shl_(value);	break;
+				case WW_OPNUM_ASSIGN_SHR : value_ = value_.Shr_(value);	break;
+				case WW_OPNUM_ASSIGN_CAT : value_ = value_.Cat_(value);	break;
 				default:
 					throw new InvalidOperationException("Unknown assign opnum.");
 			}
