@@ -346,8 +346,8 @@ namespace FendaLin.Basic
 
       // Handle null's by throwing exceptions ourselves
       object instanceValue = null;
-      // WW_StaticInvokeKind marks a call with no instance; otherwise a missing instance fails here as a
-      // NullReferenceException before any reflection call.
+      // WW_StaticInvokeKind marks a call with no instance; otherwise a missing instance fails
+      // here as a NullReferenceException before any reflection call.
       if( !extension_ && (invokekind & _Constant.WW_StaticInvokeKind) == 0)
       {
         if(box!=null)

@@ -83,9 +83,10 @@ namespace FendaLin.Basic
 		}
 
 		/// <summary>
-		/// Maps the interpreter's InvokeKind to reflection flags. WW_StaticInvokeKind selects a static member,
-		/// or construction when the name is empty. The low four bits select method (0), get (1),
-		/// none (15) or set (anything else). MemberName is normalised from null to empty.
+		/// Maps the interpreter's InvokeKind to reflection flags. WW_StaticInvokeKind selects a
+		/// static member, or construction when the name is empty. The low four bits select method
+		/// (0), get (1), none (15) or set (anything else). MemberName is normalised from null to
+		/// empty.
 		/// </summary>
 		private static BindingFlags CalcBindingFlags(ref string? MemberName, Int16 InvokeKind)
 		{
@@ -525,7 +526,8 @@ namespace FendaLin.Basic
 			string?[] Names, ref int Hint, ref INetBox Ex)
 		{
 			// Dynamic objects switch to the optional late-bound path by setting WW_SelfInvokeKind
-			// and WW_CallByNameInvokeKind, but only when the factory allows dynamic calls on this member.
+			// and WW_CallByNameInvokeKind, but only when the factory allows dynamic calls on this
+			// member.
 			if ( (InvokeKind & WW_LateInvokeKind) != 0 && Box.GetValueRaw() is IDynamicMetaObjectProvider )
 			{
 				if ( !factory_.IsDynamicAllowed(type_, MemberName) )
@@ -587,7 +589,8 @@ namespace FendaLin.Basic
 			Int16 InvokeKind, ref Object?[]? values, String?[]? Names, ref int Hint)
 		{
 			// The optional path is late-bound through CallByName_. It is taken only when
-			// WW_CallByNameInvokeKind is set; when WW_SelfInvokeKind is clear, the mode bits are passed through untranslated.
+			// WW_CallByNameInvokeKind is set; when WW_SelfInvokeKind is clear, the mode bits are
+			// passed through untranslated.
 			bool optional = (InvokeKind & WW_CallByNameInvokeKind) != 0;
 			bool optionalset = ( optional && (InvokeKind & WW_SelfInvokeKind) == 0 );
 

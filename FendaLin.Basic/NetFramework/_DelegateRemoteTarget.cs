@@ -708,8 +708,8 @@ namespace FendaLin.Basic
 			s_targetTypes[48] = typeof(_RemoteTargetAR<,,,,,,,,,,,,,,,>);
 		}
 		/// <summary>
-		/// Equals the width of each band in s_targetTypes, so adding it once or twice moves the index from
-		/// one band to the next.
+		/// Equals the width of each band in s_targetTypes, so adding it once or twice moves the
+		/// index from one band to the next.
 		/// </summary>
 		private const int maxparamcount = 16;
 		/// <summary>
@@ -732,12 +732,13 @@ namespace FendaLin.Basic
 				}
 				else if (pn <= maxparamcount)
 				{
-					// noneByRef stays true when no parameter before the last is by reference, and allByRef
-					// stays true when every parameter before the last is by reference. The last
-					// parameter is checked below and again when the index is chosen.
+					// noneByRef stays true when no parameter before the last is by reference, and
+					// allByRef stays true when every parameter before the last is by reference. The
+					// last parameter is checked below and again when the index is chosen.
 					bool noneByRef = true;
 					bool allByRef = true;
-					// With one parameter this loop does not run, so noneByRef and allByRef are both true.
+					// With one parameter this loop does not run, so noneByRef and allByRef are both
+					// true.
 					for (int i = 0; i < pn - 1; ++i)
 					{
 						if (pa[i].ParameterType.IsByRef)
@@ -796,8 +797,8 @@ namespace FendaLin.Basic
 								pn += maxparamcount;
 							// When all parameters are by ref, the index moves once more into the
 							// third band. Example: three ref parameters give 3 + 16 + 16 = 35,
-							// which is _RemoteTargetAR<,,>. With a single ref parameter, noneByRef and
-							// allByRef are both true, so it lands at 33.
+							// which is _RemoteTargetAR<,,>. With a single ref parameter, noneByRef
+							// and allByRef are both true, so it lands at 33.
 							if (allByRef && pa[pa.Length - 1].ParameterType.IsByRef)
 								pn += maxparamcount;
 							// types has pn entries taken before the offsets were added, which

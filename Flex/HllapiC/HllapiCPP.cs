@@ -500,7 +500,8 @@ namespace Flex.HllapiC
                     Marshal.Copy(bArray, 0, HllDataStr, nLength );
                     return;
                 default:
-                    // Any function code without a case returns WHLLNOTSUPPORTED and touches no buffer.
+                    // Any function code without a case returns WHLLNOTSUPPORTED and touches no
+                    // buffer.
                     PsPosRetCode = RETURNCODE.WHLLNOTSUPPORTED;
                     return;
             }
